@@ -692,7 +692,7 @@ namespace Pelvotra.Core
 
             int noOfAttempts = 0;
             
-            FileInfo fileInfo = new FileInfo(filePath);
+            System.IO.FileInfo fileInfo = new System.IO.FileInfo(filePath);
             double fileSize = fileInfo.Length;
             // The default rate of 1333 bytes/s is replaced by the measured UploadSpeed only when
             // that speed exceeds 600.

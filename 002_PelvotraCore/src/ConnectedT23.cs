@@ -205,7 +205,7 @@ namespace Pelvotra.Core
 
             _previousIMEI = "";
             _downloadSuffix = "";
-            _deviceType = DeviceType.T23PX;
+            _deviceType = DeviceType.T23;
 
             _sleepAction = time => Thread.Sleep(time);
             _versionRegex = new Regex(VERSION_PATTERN, RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -707,7 +707,7 @@ namespace Pelvotra.Core
             {
                 if (_rgxBootloaderT23Version.Match(response).Success)
                 {
-                    _deviceType = DeviceType.T23PX;
+                    _deviceType = DeviceType.T23;
                     if (DeviceTypeDetected != null)
                     {
                         DeviceTypeDetected(this, new DeviceTypeDetectedEventArgs(_deviceType));
@@ -715,7 +715,7 @@ namespace Pelvotra.Core
                 }
                 else if (_rgxBootloaderPremiumVersion.Match(response).Success)
                 {
-                    _deviceType = DeviceType.PremiumX;
+                    _deviceType = DeviceType.T23Premium;
                     if (DeviceTypeDetected != null)
                     {
                         DeviceTypeDetected(this, new DeviceTypeDetectedEventArgs(_deviceType));
