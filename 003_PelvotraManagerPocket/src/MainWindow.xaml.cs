@@ -467,7 +467,7 @@ namespace Pelvotra.Manager.Pocket
         {
             if (_client.IsConnected)
             {                
-                string message = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.ConnectionEstablished, "");
+                string message = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.NewDeviceClientConnected, "");
                 _client.Send(message);
             }
         }
@@ -521,7 +521,7 @@ namespace Pelvotra.Manager.Pocket
 
             switch (action)
             {
-                case ApplicationAction.Close:
+                case ApplicationAction.KillProcess:
                     Action actionCaller = delegate() { Close(); };
                     this.Dispatcher.BeginInvoke(actionCaller);
                     break;
@@ -532,16 +532,16 @@ namespace Pelvotra.Manager.Pocket
                     Action actionCaller1 = delegate() { this.Hide(); };
                     this.Dispatcher.BeginInvoke(actionCaller1);
                     break;
-                case ApplicationAction.AliveACK:
+                case ApplicationAction.ResetClientObserver:
                     ResetClientObserver();
                     break;
-                case ApplicationAction.LockUnit:
+                case ApplicationAction.LockControls:
                     LockControls();
                     break;
-                case ApplicationAction.UnlockUnit:
+                case ApplicationAction.UnlockControls:
                     UnlockControls();
                     break;
-                case ApplicationAction.SetConnectionEncoding:
+                case ApplicationAction.SetDeviceConnectionEncoding:
                     SetDeviceConnectionEncoding(message);
                     break;
                 default:
@@ -653,7 +653,7 @@ namespace Pelvotra.Manager.Pocket
         {
             while (true)
             {
-                String message = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.PingHost, "");
+                String message = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.IsHostAlive, "");
 
                 try
                 {
@@ -714,7 +714,7 @@ namespace Pelvotra.Manager.Pocket
 
             switch (action)
             {
-                case DeviceAction.ExecuteCommand:
+                case DeviceAction.SendCommand:
                     try
                     {
                         if (!String.IsNullOrWhiteSpace(message.GetContentValue("content")))
@@ -737,12 +737,12 @@ namespace Pelvotra.Manager.Pocket
                     {
                         if (_client.IsConnected)
                         {
-                            request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.Error, e.Message);
+                            request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.SendCommandFailed, e.Message);
                             _client.Send(request);
                         }
                     }
                     break;
-                case DeviceAction.SendQuery:
+                case DeviceAction.DownloadFile:
                     try
                     {
                         if (!String.IsNullOrWhiteSpace(message.GetContentValue("content")))
@@ -754,12 +754,12 @@ namespace Pelvotra.Manager.Pocket
                     {
                         if (_client.IsConnected)
                         {
-                            request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.QueryFailed, e.Message);
+                            request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.SendCommandFailed, e.Message);
                             _client.Send(request);
                         }
                     }
                     break;
-                case DeviceAction.SendFile:
+                case DeviceAction.UploadFile:
                     try
                     {
                         filename = message.GetContentValue("content");
@@ -769,18 +769,18 @@ namespace Pelvotra.Manager.Pocket
                     {
                         if (_client.IsConnected)
                         {
-                            request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.FileSendFailed, e.Message);
+                            request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.DeviceUploadFailed, e.Message);
                             _client.Send(request);
                         }
                     }
                     break;
-                case DeviceAction.QueueDeviceDownload:
+                case DeviceAction.DownloadMultipleFiles:
                     // prepare - Verify queue
                     // hold the client from unplugging the device - untill it receives the deviceReadyForDownload
                     String queueLocation = message.GetContentValue("content");                    
                     StartDownloadQueue(queueLocation);
                     break;                
-                case DeviceAction.SendFileToDevice:
+                case DeviceAction.UploadMultipleFiles:
                     _uploadFilesLocation = message.GetContentValue("content");
                     ProcessPendingFileUpload(_uploadFilesLocation);
                     break;
@@ -808,7 +808,7 @@ namespace Pelvotra.Manager.Pocket
                 _ignoreDeviceDisconnectCount = 2;
                 if (_client.IsConnected)
                 {
-                    String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.DeviceReadyForTransfer, "");
+                    String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.DeviceReadyForDownload, "");
                     _client.Send(request);
                 }
 
@@ -849,7 +849,7 @@ namespace Pelvotra.Manager.Pocket
                 _ignoreDeviceDisconnectCount = 2;
                 if (_client.IsConnected)
                 {
-                    String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.DeviceReadyForTransfer, "");
+                    String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.DeviceReadyForDownload, "");
                     _client.Send(request);
                 }
 
@@ -880,7 +880,7 @@ namespace Pelvotra.Manager.Pocket
 
                 if (_client.IsConnected)
                 {
-                    String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.DeviceReadyForTransfer, "");
+                    String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.DeviceReadyForDownload, "");
                     _client.Send(request);
                 }
 
@@ -962,7 +962,7 @@ namespace Pelvotra.Manager.Pocket
         {
             if (_client.IsConnected)
             {
-                String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.FileReceiveComplete, "");
+                String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.DeviceDownloadComplete, "");
                 _client.Send(request);
             }
         }
@@ -971,7 +971,7 @@ namespace Pelvotra.Manager.Pocket
         {
             if (_client.IsConnected)
             {
-                String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.FileSendComplete, "");
+                String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.DeviceUploadComplete, "");
                 _client.Send(request);
             }
         }
@@ -1126,7 +1126,7 @@ namespace Pelvotra.Manager.Pocket
                     {
                         // We fake progress to get an approximate of what user expects, but the truth is only displayed when transfer
                         // is actually completed.
-                        String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.SendingFile, percent);
+                        String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.DeviceUploadProgress, percent);
                         _client.Send(request);
 
                         // Each step adds the expected bytes as a percentage of the file size. For
@@ -1176,7 +1176,7 @@ namespace Pelvotra.Manager.Pocket
                                         
                     if (_client.IsConnected)
                     {
-                        String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.Verbose, msg);
+                        String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.ResponseReceived, msg);
                         _client.Send(request);
                     }                                    
                 });                                                         
@@ -1191,7 +1191,7 @@ namespace Pelvotra.Manager.Pocket
             _lastTransferSuccess = true;
             if (_client.IsConnected)
             {
-                String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.FileSendSucess, ""); 
+                String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.DeviceUploadSuccess, ""); 
                 _client.Send(request);
             }
         }
@@ -1205,7 +1205,7 @@ namespace Pelvotra.Manager.Pocket
             {
                 if (_client.IsConnected)
                 {
-                    String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.FileSendFailed, ""); 
+                    String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.DeviceUploadFailed, ""); 
                     _client.Send(request);
                 }
             }
@@ -1253,7 +1253,7 @@ namespace Pelvotra.Manager.Pocket
 
                 if (_client.IsConnected)
                 {
-                    request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.DataArrived, args.Data);
+                    request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.ResponseReceived, args.Data);
                     _client.Send(request);
                 }
             }            
@@ -1519,7 +1519,7 @@ namespace Pelvotra.Manager.Pocket
 
                 if (_client.IsConnected)
                 {                    
-                    String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.ConnectionLost, "");
+                    String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.DeviceClientDisconnected, "");
                     _client.Send(request);
                 }
 
@@ -1638,7 +1638,7 @@ namespace Pelvotra.Manager.Pocket
                 if (_client.IsConnected)
                 {
 
-                    String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.CommandSent, txtCommand.Text);
+                    String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.SendingCommand, txtCommand.Text);
                     _client.Send(request);
                 }
                 txtCommand.Text = "";
@@ -1662,7 +1662,7 @@ namespace Pelvotra.Manager.Pocket
                             if (_client.IsConnected)
                             {
 
-                                String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.CommandSent, txtCommand.Text);
+                                String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.SendingCommand, txtCommand.Text);
                                 _client.Send(request);
                             }
                             txtCommand.Text = "";
@@ -1967,7 +1967,7 @@ namespace Pelvotra.Manager.Pocket
             if (_client.IsConnected)
             {
                 // The serial number is sent as content each time the window is activated.
-                String message = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.ResetClientStatusTimer, _serialNumber);
+                String message = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.ClientActivated, _serialNumber);
                 _client.Send(message);
             }
         }

@@ -155,12 +155,12 @@ namespace Pelvotra.Manager.UI {
             else if (IsPocketSerialNumber(portName))
             {
                 filename = Helper.GetDirectoryOfAssembly() + "\\Pelvotra.Manager.Pocket.exe";
-                DeviceType = Global.DeviceType.PocketWi2Wi;
+                DeviceType = Global.DeviceType.Pocket;
                 p.Arguments = POCKET_VID + " " + POCKET_PID + " " + portName;
             }
             // Devices other than Pocket are polled for their version every 4 s until a valid IMEI
             // arrives. Pocket devices report their identity without being polled.
-            if (_deviceType != Global.DeviceType.PocketWi2Wi)
+            if (_deviceType != Global.DeviceType.Pocket)
             {
                 _queryVersion = new Timer(4000);
                 _queryVersion.Elapsed += startQueryVersion;
@@ -507,7 +507,7 @@ namespace Pelvotra.Manager.UI {
         /// </summary>
         public void Dispose()
         {
-            string response = TMMessage.CreateMessage(_clientUID, "host", _portName, DestinationLevel.APPLICATION, ApplicationAction.CLOSE_SWITCH_BOARD, "");
+            string response = TMMessage.CreateMessage(_clientUID, "host", _portName, DestinationLevel.Application, ApplicationAction.KillProcess, "");
             _clientUID = "";
             _portName = "";
 
@@ -594,7 +594,7 @@ namespace Pelvotra.Manager.UI {
         /// DEVICE_RESPONSE then sets it back to true.
         /// </summary>
         public void SendQueryVersionCommand() {
-            string response = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.DEVICE, DeviceAction.CONFIGURE_DEVICE, "version");
+            string response = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.Device, DeviceAction.SendCommand, "version");
             List<string> messages = TMMessage.ResolveMultipleRoot(response);
             _echoResponse = false;
             if (messages != null) {
@@ -636,7 +636,7 @@ namespace Pelvotra.Manager.UI {
             HostAction action = (HostAction)a;
             string content = m.GetContentValue("content");
             switch (action) {
-                case HostAction.DEVICE_RESPONSE:
+                case HostAction.ResponseReceived:
                     if (string.IsNullOrWhiteSpace(content)) return;
                     String raw = m.GetContentValue("content");
                     // Every DEVICE_RESPONSE is tested against the version pattern. Ordinary
@@ -666,7 +666,7 @@ namespace Pelvotra.Manager.UI {
                                 // The polling timer is recreated only when it was cleared earlier
                                 // by a valid IMEI. This covers a later reply that comes back
                                 // without a proper IMEI.
-                                if (_queryVersion == null && _deviceType != Global.DeviceType.PocketWi2Wi)
+                                if (_queryVersion == null && _deviceType != Global.DeviceType.Pocket)
                                 {
                                     _queryVersion = new Timer(4000);
                                     _queryVersion.Elapsed += startQueryVersion;
@@ -695,7 +695,7 @@ namespace Pelvotra.Manager.UI {
                                         Helper.LogErrorEvent(ex);
                                     }
                                 }
-                                else if(_deviceType == Global.DeviceType.PocketWi2Wi)
+                                else if(_deviceType == Global.DeviceType.Pocket)
                                 {
                                     try
                                     {
@@ -767,7 +767,7 @@ namespace Pelvotra.Manager.UI {
                         _echoResponse = true;
                     
                     break;
-                case HostAction.DEVICE_CONNECTED:
+                case HostAction.NewDeviceClientConnected:
                     _clientUID = m.GetHeaderValue("sUID").ToString();
                     IsConnected = true;
 
@@ -775,26 +775,26 @@ namespace Pelvotra.Manager.UI {
                     if (!_isBootLoaderMode)
                         IsBootLoaderMode = false;
                     break;
-                case HostAction.DEVICE_ERROR_RESPONSE:
+                case HostAction.SendingCommand:
                     raw = m.GetContentValue("content");
                     if (String.IsNullOrEmpty(raw))
                         return;
                     Response = Response + raw + ">" + Environment.NewLine;
                     break;
-                case HostAction.LOCK_CONTROLS_SEND:
+                case HostAction.DeviceBusy:
                     setDeviceBusy();
                     break;
-                case HostAction.LOCK_CONTROLS_FILE_TRANSFER:
+                case HostAction.DeviceReadyForDownload:
                     setDeviceBusy();
                     break;
-                case HostAction.UNLOCK_CONTROLS_FILE_TRANSFER:
+                case HostAction.DeviceNotBusy:
                     setDeviceNotBusy();
                     break;
-                case HostAction.DEVICE_INVOKE_UPLOAD_FILE:
+                case HostAction.DeviceReadyForUpload:
                     setDeviceBusy();
                     UploadFileCallback();
                     break;
-                case HostAction.DEVICE_TYPE:
+                case HostAction.SetHostDeviceType:
                     content = m.GetContentValue("content");
                     int deviceType = 0;
                     if (String.IsNullOrEmpty(content))
@@ -807,7 +807,7 @@ namespace Pelvotra.Manager.UI {
                 // In bootloader mode, version polling stops and the firmware dialog is offered 4 s
                 // later. The flag makes sure the dialog timer is created only once per bootloader
                 // session.
-                case HostAction.DEVICE_CONNECTED_BOOTLOADER_MODE:
+                case HostAction.BootLoaderActivated:
                     if (_queryVersion != null)
                     {
                         _queryVersion.Elapsed -= startQueryVersion;
@@ -822,41 +822,41 @@ namespace Pelvotra.Manager.UI {
                         _invokeFirmwareUploadInterval.Start();
                     }
                     break;
-                case HostAction.DEVICE_FILE_TRANSFER_DOWNSTREAM_SUCCESS:
+                case HostAction.DeviceDownloadSucess:
                     setDeviceNotBusy();
                     DeviceDownloadSuccess();
                     break;
-                case HostAction.DEVICE_QUERY_FILE_TRANSFER_UPSTREAM_SUCCESS:
+                case HostAction.DeviceUploadSuccess:
                     setDeviceNotBusy();
                     DeviceUploadSuccess();
                     break;
-                case HostAction.DEVICE_QUERY_FILE_TRANSFER_UPSTREAM_PROGRESS:
+                case HostAction.DeviceUploadProgress:
                     if (string.IsNullOrWhiteSpace(content)) return;
                     string uploadProgressPercentage = content;
 
                     DeviceUploadProgress(uploadProgressPercentage);
                     break;
-                case HostAction.DEVICE_QUERY_FILE_TRANSFER_DOWNSTREAM_PROGRESS:
+                case HostAction.DeviceDownloadProgress:
                     if (string.IsNullOrWhiteSpace(content)) return;
                     string downloadProgressPercentage = content;
 
                     DeviceDownloadProgress(downloadProgressPercentage);
                     break;
-                case HostAction.DEVICE_QUERY_FILE_TRANSFER_UPSTREAM_PHASE:
+                case HostAction.DeviceUploadComplete:
                     setDeviceNotBusy();
                     UploadPhaseFinished();
                     break;
-                case HostAction.DEVICE_QUERY_FILE_TRANSFER_DOWNSTREAM_PHASE:
+                case HostAction.DeviceDownloadComplete:
                     setDeviceNotBusy();
                     break;
-                case HostAction.DEVICE_QUERY_COMMAND_SEND_FAILED:
+                case HostAction.SendCommandFailed:
                     SendCommandFailed();
                     break;
-                case HostAction.DEVICE_QUERY_FILE_TRANSFER_DOWNSTREAM_FAILED:
+                case HostAction.DeviceDownloadFailed:
                     setDeviceNotBusy();
                     DeviceDownloadFailed();
                     break;
-                case HostAction.DEVICE_QUERY_FILE_TRANSFER_UPSTREAM_FAILED:
+                case HostAction.DeviceUploadFailed:
                     setDeviceNotBusy();
                     DeviceUploadFailedCallback();
                     if(DeviceUploadFailed != null)
@@ -864,14 +864,14 @@ namespace Pelvotra.Manager.UI {
                         DeviceUploadFailed(this, null);
                     }
                     break;
-                case HostAction.DEVICE_HOST_ALIVE:
+                case HostAction.IsHostAlive:
                     SendClientHostAliveMessage();
                     break;
-                case HostAction.IGNORE_DEVICE_DISCONNECT:
+                case HostAction.IgnoreDeviceDisconnect:
                     if(IgnoreDeviceDisconnectCallback != null)
                         IgnoreDeviceDisconnectCallback(this, null);
                     break;
-                case HostAction.IGNORE_DEVICE_ZSR4_DISCONNECT:
+                case HostAction.IgnoreDeviceZSR4Disconnect:
                     if (IgnoreDeviceZSR4DisconnectCallback != null)
                         IgnoreDeviceZSR4DisconnectCallback(this, null);
                     break;
@@ -897,7 +897,7 @@ namespace Pelvotra.Manager.UI {
 
         private void SendClientHostAliveMessage() {
             if (_communication != null) {
-                string response = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.APPLICATION, ApplicationAction.HOST_ALIVE, "");
+                string response = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.Application, ApplicationAction.ResetClientObserver, "");
                 // This uses the Send overload without a port, unlike the other messages.
                 _communication.Send(response);
             }
@@ -938,7 +938,7 @@ namespace Pelvotra.Manager.UI {
         private void DeviceUploadFailedCallback() {
             if (_deviceType == Global.DeviceType.T23 || _deviceType == Global.DeviceType.T23Premium) {
                 DeviceUploadFailedT23();
-            } else if (_deviceType == Global.DeviceType.PocketWi2Wi) {
+            } else if (_deviceType == Global.DeviceType.Pocket) {
                 DeviceUploadFailedPocket();
             }
         }
@@ -999,7 +999,7 @@ namespace Pelvotra.Manager.UI {
         /// </summary>
         private void SendLogQueue(IAsyncResult result)
         {
-            string sendLogCommand = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.DEVICE, DeviceAction.CONFIGURE_DEVICE, _logQueue.Dequeue());
+            string sendLogCommand = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.Device, DeviceAction.SendCommand, _logQueue.Dequeue());
             if (_logQueue.Count == 0)
                 _logQueue = null;
             Thread.Sleep(4000);
@@ -1016,7 +1016,7 @@ namespace Pelvotra.Manager.UI {
 
         private void DeviceDownloadSuccess() {
             ReceivePercentage = 0;
-            DeviceStatus = Status.DOWNLOAD_SUCCESS;
+            DeviceStatus = Status.DeviceLogsSaved;
 
             return;
         }
@@ -1028,7 +1028,7 @@ namespace Pelvotra.Manager.UI {
         private void DeviceUploadSuccess() {
             _fileToUpload = "";
             SendPercentage = 0;
-            DeviceStatus = Status.UPLOAD_SUCCESS;
+            DeviceStatus = Status.FileUploaded;
             return;
         }
 
@@ -1045,7 +1045,7 @@ namespace Pelvotra.Manager.UI {
         {
             if (!string.IsNullOrEmpty(_fileToUpload))
             {
-                string uploadFilesMessage = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.DEVICE, DeviceAction.UPLOAD_FILES, _fileToUpload);
+                string uploadFilesMessage = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.Device, DeviceAction.UploadFile, _fileToUpload);
                 _communication.Send(_portName, uploadFilesMessage);
             }
         }
@@ -1058,7 +1058,7 @@ namespace Pelvotra.Manager.UI {
         public void UploadFile(string filePath) {
             if (_deviceType == Global.DeviceType.T23 || _deviceType == Global.DeviceType.T23Premium) {
                 UploadFileT23(filePath);
-            } else if (_deviceType == Global.DeviceType.PocketWi2Wi) {
+            } else if (_deviceType == Global.DeviceType.Pocket) {
                 if (Path.GetExtension(filePath).ToUpper().Equals(".LD", StringComparison.OrdinalIgnoreCase) || Path.GetExtension(filePath).ToUpper().Equals(".LDB", StringComparison.OrdinalIgnoreCase))
                 {
                     _ignoreDeviceDisconnectCount = 4;
@@ -1115,7 +1115,7 @@ namespace Pelvotra.Manager.UI {
                 }
                 // A small non-zero value shows that the transfer has begun, while 0 means idle.
                 SendPercentage = 0.0001;
-                string uploadFileCommand = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.DEVICE, DeviceAction.CONFIGURE_DEVICE, response);
+                string uploadFileCommand = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.Device, DeviceAction.SendCommand, response);
                 SendMessage(uploadFileCommand, true, true);
             } else {
                 throw new ArgumentException("Unsupported File Type!", "filePath");
@@ -1130,7 +1130,7 @@ namespace Pelvotra.Manager.UI {
 
         public void SetEncoding(int constEncoding) {
             _currentEncoding = constEncoding;
-            string setEncodingMessage = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.APPLICATION, ApplicationAction.SET_ENCODING, constEncoding);
+            string setEncodingMessage = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.Application, ApplicationAction.SetDeviceConnectionEncoding, constEncoding);
             SendMessage(setEncodingMessage, true, true);
         }
 
@@ -1145,7 +1145,7 @@ namespace Pelvotra.Manager.UI {
             setDeviceBusy();
             SendPercentage = 0.0001;
 
-            string uploadFileCommand = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.DEVICE, DeviceAction.CONFIGURE_DEVICE, response);
+            string uploadFileCommand = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.Device, DeviceAction.SendCommand, response);
             SendMessage(uploadFileCommand, true, true);
         }
 
@@ -1157,8 +1157,8 @@ namespace Pelvotra.Manager.UI {
         {
             _fileToDownload = folderPath;
             _logQueue = new Queue<String>(_logCommands);
-            DeviceStatus = Status.DOWNLOAD_RUNNING;
-            string sendLogCommand = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.DEVICE, DeviceAction.CONFIGURE_DEVICE, _logQueue.Dequeue());
+            DeviceStatus = Status.SaveDeviceLogs;
+            string sendLogCommand = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.Device, DeviceAction.SendCommand, _logQueue.Dequeue());
             SendMessage(sendLogCommand, true, true);
             _timeout = new Timer(MAX_UPLOAD_FW_TIMEOUT / 2);
             _timeout.Elapsed += TimeoutDownloadCallback;
@@ -1269,7 +1269,7 @@ namespace Pelvotra.Manager.UI {
                 _logQueue.Dequeue();
             }
 
-            DeviceStatus = Status.DOWNLOAD_TIMEOUT;
+            DeviceStatus = Status.DownloadTimedout;
             _echoResponse = true;
             ReceivePercentage = 0;
         }
@@ -1286,7 +1286,7 @@ namespace Pelvotra.Manager.UI {
                 IsBusy = false;
                 _echoResponse = true;
                 SendPercentage = 0;
-                DeviceStatus = Status.UPLOAD_TIMEOUT;
+                DeviceStatus = Status.UploadTimedout;
             }
             
 
@@ -1307,7 +1307,7 @@ namespace Pelvotra.Manager.UI {
                 _configQueue = null;
                 _echoResponse = true;
                 IsBusy = false;
-                DeviceStatus = Status.UPLOAD_TIMEOUT;
+                DeviceStatus = Status.UploadTimedout;
             }
         }
 
@@ -1344,7 +1344,7 @@ namespace Pelvotra.Manager.UI {
                         }
                         else
                         {
-                            string sendConfigCommand = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.DEVICE, DeviceAction.CONFIGURE_DEVICE, command);
+                            string sendConfigCommand = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.Device, DeviceAction.SendCommand, command);
                             SendMessage(sendConfigCommand, true, true);
                             _timeout.Start();
                         }
@@ -1354,14 +1354,14 @@ namespace Pelvotra.Manager.UI {
                     } else {
                         _configQueue = null;
                         _echoResponse = true;
-                        DeviceStatus = Status.UPLOAD_COMPLETE;
+                        DeviceStatus = Status.ConfigurationLoaded;
                         IsBusy = false;
                         _timeout.Stop();
                     }
                 }
             } catch (IOException) {
                 _echoResponse = true;
-                DeviceStatus = Status.UPLOAD_FAILED;
+                DeviceStatus = Status.ConfigurationFailed;
                 IsBusy = false;
             }
         }
@@ -1411,34 +1411,34 @@ namespace Pelvotra.Manager.UI {
         /// </summary>
         public void DownloadMultipleFiles()
         {
-            if (_deviceType == Global.DeviceType.PocketWi2Wi)
+            if (_deviceType == Global.DeviceType.Pocket)
             {
                 setDeviceBusy();
                 IsBusy = true;
                 _ignoreDeviceDisconnectCount = 2;
             }
-            string downloadFileCommand = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.DEVICE, DeviceAction.DOWNLOAD_FILES, _fileToDownload);
+            string downloadFileCommand = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.Device, DeviceAction.DownloadMultipleFiles, _fileToDownload);
 
             _communication.Send(_portName, downloadFileCommand);
         }
 
         public void Show() {
             if (_communication != null) {
-                string multiMessageHandlerMessage = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.APPLICATION, ApplicationAction.CLIENT_LOAD, "");
+                string multiMessageHandlerMessage = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.Application, ApplicationAction.Show, "");
                 _communication.Send(_portName, multiMessageHandlerMessage);
             }
         }
 
         public void LockClientControls() {
             if (_communication != null) {
-                string lockControlsMessage = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.APPLICATION, ApplicationAction.LOCK_CONTROLS, "");
+                string lockControlsMessage = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.Application, ApplicationAction.LockControls, "");
                 _communication.Send(_portName, lockControlsMessage);
             }
         }
 
         public void UnlockClientControls() {
             if (_communication != null) {
-                string unlockControlsMessage = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.APPLICATION, ApplicationAction.UNLOCK_CONTROLS, "");
+                string unlockControlsMessage = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.Application, ApplicationAction.UnlockControls, "");
                 _communication.Send(_portName, unlockControlsMessage);
             }
         }
@@ -1493,7 +1493,7 @@ namespace Pelvotra.Manager.UI {
                 }
                 catch (Exception)
                 {
-                    DeviceStatus = Status.APPLICATION_COMMAND_FAILED;
+                    DeviceStatus = Status.CannotProcessApplicationCommand;
                 }
                 return true;
             }

@@ -213,7 +213,7 @@ namespace Pelvotra.Manager.UI
                     switch (action)
                     {
                         #region START
-                        case HostAction.START:
+                        case HostAction.NewDeviceClientConnected:
                             {
                                 string cUID = tm.GetHeaderValue("sUID").ToString();
 
@@ -233,7 +233,7 @@ namespace Pelvotra.Manager.UI
 
                                     if (device.DeviceType != Global.DeviceType.Simulator)
                                     {
-                                        string command = TMMessage.CreateMessage(cUID, "host", "", DestinationLevel.Hardware, DeviceAction.Command, "VERSION");
+                                        string command = TMMessage.CreateMessage(cUID, "host", "", DestinationLevel.Device, DeviceAction.SendCommand, "VERSION");
                                         device.SendMessage(command, false, false, 0);
                                     }
 
@@ -263,7 +263,7 @@ namespace Pelvotra.Manager.UI
                             break;
                         #endregion START;
 
-                        case HostAction.ECHO:
+                        case HostAction.ClientActivated:
                             {
                                 try
                                 {
@@ -418,7 +418,7 @@ namespace Pelvotra.Manager.UI
                 // echoing both the command and the response.
                 if (device.IsConnected && string.IsNullOrEmpty(device.Response))
                 {
-                    string command = TMMessage.CreateMessage(device.ClientUID, "host", "", DestinationLevel.Hardware, DeviceAction.Command, "VERSION");
+                    string command = TMMessage.CreateMessage(device.ClientUID, "host", "", DestinationLevel.Device, DeviceAction.SendCommand, "VERSION");
                     device.SendMessage(command, true, true, 0);
                 }
 
@@ -569,7 +569,7 @@ namespace Pelvotra.Manager.UI
                 ClientGateway client = kvp.Value.Device;
                 if (!client.IsBusy)
                 {
-                    string command = TMMessage.CreateMessage(client.ClientUID, "host", "", DestinationLevel.Hardware, DeviceAction.Command, "VERSION");
+                    string command = TMMessage.CreateMessage(client.ClientUID, "host", "", DestinationLevel.Device, DeviceAction.SendCommand, "VERSION");
                     client.SendMessage(command, echoCommand, echoResponse);
                 }
             }
@@ -640,13 +640,13 @@ namespace Pelvotra.Manager.UI
 
         private void sendVersionCommand(object source, ElapsedEventArgs args)
         {
-            string command = TMMessage.CreateMessage(_device.ClientUID, "host", "", DestinationLevel.Hardware, DeviceAction.Command, "VERSION");
+            string command = TMMessage.CreateMessage(_device.ClientUID, "host", "", DestinationLevel.Device, DeviceAction.SendCommand, "VERSION");
             _device.SendMessage(command, false, false);
         }
 
         private void sendVersionCommand(IAsyncResult result)
         {
-            string command = TMMessage.CreateMessage(_device.ClientUID, "host", "", DestinationLevel.Hardware, DeviceAction.Command, "VERSION");
+            string command = TMMessage.CreateMessage(_device.ClientUID, "host", "", DestinationLevel.Device, DeviceAction.SendCommand, "VERSION");
             _device.SendMessage(command, false, false);
         }
 

@@ -129,7 +129,11 @@ namespace Pelvotra.Auxiliary
             /// <summary>
             /// Enumeration for Pocket
             /// </summary>
-            Pocket
+            Pocket,
+            /// <summary>
+            /// Enumeration for the device simulator
+            /// </summary>
+            Simulator
         }
 
         /// <summary>
