@@ -29,6 +29,10 @@ public static class PocketDevice
             return "Pocket: FW: " + Firmware(serial) + ", LD: " + (File.Exists(MemoryFile(serial, "70580032")) ? "landmarks" : "none")
                 + ", LF: none, GSM: none, IMEI: " + Imei(serial) + ", IMSI: 24400" + Imei(serial).Substring(5) + ", ";
         }
+        if (cmd == "ZOF")
+        {
+            return "Programming firmware started";
+        }
         if (cmd == "ZUT70340000")
         {
             return "E29 E28";
@@ -48,15 +52,16 @@ public static class PocketDevice
         return ("35" + digits + "0000000000000").Substring(0, 15);
     }
 
-    /// <summary>The bytes of a named log: the event log holds the commands run; any other log its memory.</summary>
-    public static byte[] Log(string serial, string name, string address)
+    /// <summary>The bytes of a log read with a flasher option: the event logs hold the commands run;
+    /// a read at an address gives the memory there; any other log names itself and the device.</summary>
+    public static byte[] Log(string serial, string option, string address)
     {
         string events = Path.Combine(Folder(serial), "events.log");
-        if (name.StartsWith("rev") && File.Exists(events))
+        if (option.StartsWith("rev") && File.Exists(events))
         {
             return File.ReadAllBytes(events);
         }
-        string memory = MemoryFile(serial, address ?? name);
-        return File.Exists(memory) ? File.ReadAllBytes(memory) : Encoding.ASCII.GetBytes(name + " " + serial + "\n");
+        string memory = MemoryFile(serial, address ?? option);
+        return File.Exists(memory) ? File.ReadAllBytes(memory) : Encoding.ASCII.GetBytes(option + " " + serial + "\n");
     }
 }

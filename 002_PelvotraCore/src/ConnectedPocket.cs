@@ -718,7 +718,7 @@ namespace Pelvotra.Core
                 StartInfo = new ProcessStartInfo
                 {
                     FileName = FLASHER_EXE,
-                    Arguments = "--usb --snum= " + _serialNumber + " --addr=70580032 --write=\"" + filePath + "\"",
+                    Arguments = "--usb --snum=" + _serialNumber + " --addr=70580032 --write=\"" + filePath + "\"",
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     CreateNoWindow = true,
@@ -1338,9 +1338,44 @@ namespace Pelvotra.Core
             }
         }
 
+        /// <summary>
+        /// Sends the configuration file's lines as commands, skipping blank and comment lines, each
+        /// after the reply to the one before. SendFileSucess follows the last reply.
+        /// </summary>
         public override void LoadConfiguration(string filePath)
         {
-            
+            _configQueue = new Queue<string>(File.ReadLines(filePath).Where(line => !string.IsNullOrWhiteSpace(line) && !Helper.IsLineComment(line)));
+            IsBusy = true;
+            PortDataArrivedEvent += ConfigurationResponseReceived;
+            SendNextConfigurationLine();
+        }
+
+        private void ConfigurationResponseReceived(object sender, PortDataArrivedEventArgs args)
+        {
+            // The next line goes out 100 ms after the reply, once the reply has been handed on.
+            _sleepAction.BeginInvoke(100, result => SendNextConfigurationLine(), null);
+        }
+
+        private void SendNextConfigurationLine()
+        {
+            if (_configQueue.Count > 0)
+            {
+                string command = _configQueue.Dequeue();
+                if (VerboseCallback != null)
+                {
+                    VerboseCallback(command + ">", null);
+                }
+                SendCommand(command, true, true);
+            }
+            else
+            {
+                PortDataArrivedEvent -= ConfigurationResponseReceived;
+                IsBusy = false;
+                if (SendFileSucess != null)
+                {
+                    SendFileSucess(this, null);
+                }
+            }
         }
 
         public override void LoadResponse(string response)
@@ -1349,14 +1384,23 @@ namespace Pelvotra.Core
             base.LoadResponse(response);
         }
 
+        /// <summary>
+        /// Queues the pre-download commands and every Pocket log for download into destination.
+        /// </summary>
         public override void GetLogs(string destination)
         {
-            
+            GetLogs(destination, new[] { PocketLogs.PreDownloadCommands }.Concat(PocketLogs.Logs).ToArray());
         }
 
+        /// <summary>
+        /// Queues the named logs for download into destination, in the list and destination files
+        /// that ProcessPendingDownloads reads, and starts the queue.
+        /// </summary>
         public override void GetLogs(string destination, string[] commands)
         {
-            
+            File.WriteAllLines(Helper.GenerateTempFilePath("pocketlogs.dat", this.SerialNumber), commands);
+            File.WriteAllLines(Helper.GenerateTempFilePath("pocketlogsdest.dat", this.SerialNumber), new[] { destination });
+            ProcessPendingDownloads();
         }
 
         public void ProcessPredownloadQueue()
