@@ -1390,7 +1390,9 @@ namespace Pelvotra.Manager.UI {
 
         public void UploadMultipleFiles()
         {
+            string uploadFilesCommand = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.Device, DeviceAction.UploadMultipleFiles, _fileToUpload);
 
+            _communication.Send(_portName, uploadFilesCommand);
         }
 
         public void DownloadMultipleFiles(IAsyncResult result)

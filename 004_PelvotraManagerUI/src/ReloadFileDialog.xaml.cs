@@ -40,14 +40,15 @@ namespace Pelvotra.Manager.UI
 
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
-            // With no non-pocket history at all, nothing is queued or checked and the dialog
-            // simply closes, even for a pocket device.
-            if (FileReloads.Instance.FileHistory.Count > 0)
+            // The history of the device's kind is queued; with no history at all, nothing is
+            // queued or checked and the dialog simply closes.
+            Dictionary<String, String> history = _device.DeviceType == Global.DeviceType.Pocket ? FileReloads.Instance.FileHistoryPocket : FileReloads.Instance.FileHistory;
+            if (history.Count > 0)
             {
                 // The snapshot is copied before the path checks below edit the history, so the
                 // queued upload holds the choices as they stood when the dialog opened or were
                 // last browsed, not the typed text.
-                Dictionary<String, String> files = new Dictionary<string, string>(FileReloads.Instance.FileHistory);
+                Dictionary<String, String> files = new Dictionary<string, string>(history);
 
                 FileReloads.Instance.AddPendingUpload(_device.IMEI, files);
 
