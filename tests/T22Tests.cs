@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using Pelvotra.Core;
+using Xunit;
+
+namespace Pelvotra.Tests
+{
+    /// <summary>
+    /// ConnectedT22 on a device stand-in, with the loader stand-ins in flashtool/ under the working folder.
+    /// </summary>
+    public class T22Tests
+    {
+        static string NewFile(string name, string text)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "pelvotra-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string file = Path.Combine(folder, name);
+            File.WriteAllText(file, text);
+            return file;
+        }
+
+        static void WithT22(string port, Action<SerialDevice, ConnectedT22> test)
+        {
+            // The loaders are started as flashtool/..., relative to the working folder.
+            Environment.CurrentDirectory = SerialDevice.Bin;
+            using (var device = new SerialDevice(port))
+            using (var t22 = new ConnectedT22(port))
+            {
+                SerialDataReceivedPump.Start(t22.Port);
+                test(device, t22);
+            }
+        }
+
+        [Fact]
+        public void ACommandGoesWithItsPrefixAndItsReplyIsShown()
+        {
+            WithT22("COM31", (device, t22) =>
+            {
+                t22.SendCommand("VER", false, false);
+
+                SerialDevice.WaitFor(() => (t22.Response ?? "").Contains("$PFST,VER,OK"), 5000);
+                Assert.StartsWith("VER>", t22.Response);
+                Assert.Equal(new[] { "$PFST,VER" }, device.Received);
+            });
+        }
+
+        [Fact]
+        public void FilesAreLoadedWithTheLoadersAndThePortReopens()
+        {
+            WithT22("COM32", (device, t22) =>
+            {
+                string firmware = NewFile("fw.bin", "firmware");
+                string language = NewFile("en.LF", "language");
+
+                t22.UploadFile(firmware);
+                SerialDevice.WaitFor(() => !t22.IsBusy, 10000);
+                t22.UploadFile(language);
+                SerialDevice.WaitFor(() => !t22.IsBusy && t22.Response.Split(new[] { "Loading Successful!" }, StringSplitOptions.None).Length == 3, 10000);
+
+                Assert.True(t22.Port.IsOpen);
+                Assert.Equal("firmware", File.ReadAllText(Path.Combine("flashtool", "COM32", "fw.bin")));
+                Assert.Equal("language", File.ReadAllText(Path.Combine("flashtool", "COM32", "en.LF")));
+                t22.SendCommand("STATUS", true, true);
+                SerialDevice.WaitFor(() => t22.Response.Contains("$PFST,STATUS,OK"), 5000);
+            });
+        }
+
+        [Fact]
+        public void AMissingFileFailsAndAnUnknownKindIsRefused()
+        {
+            WithT22("COM33", (device, t22) =>
+            {
+                t22.UploadFile(Path.Combine(Path.GetTempPath(), "missing.FLS"));
+
+                SerialDevice.WaitFor(() => (t22.Response ?? "").Contains("Loading Failed!"), 10000);
+                Assert.Contains("Exit Code: 2", t22.Response);
+                Assert.Throws<ArgumentException>(() => t22.UploadFile(NewFile("notes.txt", "")));
+            });
+        }
+
+        [Fact]
+        public void AConfigurationSendsItsFirstLine()
+        {
+            WithT22("COM34", (device, t22) =>
+            {
+                t22.LoadConfiguration(NewFile("setup.CF", "\r\n  \r\nAPN,internet\r\nINTERVAL,60\r\n"));
+
+                SerialDevice.WaitFor(() => device.Received.Length == 1, 5000);
+                Assert.Equal("$PFST,APN,internet", device.Received[0]);
+            });
+        }
+    }
+}
