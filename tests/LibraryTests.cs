@@ -12,13 +12,6 @@ namespace Pelvotra.Tests
 {
     public class LibraryTests
     {
-        static string NewFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "pelvotra-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         static byte[] Tail(byte device, byte release, byte major, byte minor, char extra, byte year, byte month, byte day)
         {
             return new byte[] { 0, 0, (byte)((device << 4) | release), 0, 0, major, minor, (byte)extra, 0, 0, 0, year, month, day };
@@ -56,7 +49,7 @@ namespace Pelvotra.Tests
         [Fact]
         public void FirmwareTailIsReadFromAFile()
         {
-            string file = Path.Combine(NewFolder(), "fw.BIN");
+            string file = Path.Combine(TestFiles.NewFolder(), "fw.BIN");
             File.WriteAllBytes(file, new byte[100].Concat(Tail(3, 2, 6, 5, 'B', 24, 3, 7)).ToArray());
 
             var info = new FWInfo(file);
@@ -79,7 +72,7 @@ namespace Pelvotra.Tests
             Assert.False(FWInfo.IsValidTail(reserved));
             Assert.False(FWInfo.IsValidTail(new byte[13]));
 
-            var info = new FWInfo(Path.Combine(NewFolder(), "missing.BIN"));
+            var info = new FWInfo(Path.Combine(TestFiles.NewFolder(), "missing.BIN"));
             Assert.False(info.IsValidTail());
             Assert.Null(info.Version);
         }
@@ -87,7 +80,7 @@ namespace Pelvotra.Tests
         [Fact]
         public void TempFirmwareFileLosesAValidTailOnly()
         {
-            string folder = NewFolder();
+            string folder = TestFiles.NewFolder();
             byte[] body = Enumerable.Range(0, 10000).Select(i => (byte)(i % 251 + 1)).ToArray();
             string withTail = Path.Combine(folder, "a.BIN");
             File.WriteAllBytes(withTail, body.Concat(Tail(1, 1, 1, 2, 'A', 24, 1, 1)).ToArray());
@@ -101,7 +94,7 @@ namespace Pelvotra.Tests
         [Fact]
         public void TempLanguageFileDropsCommentLines()
         {
-            string file = Path.Combine(NewFolder(), "en.LF");
+            string file = Path.Combine(TestFiles.NewFolder(), "en.LF");
             File.WriteAllLines(file, new[] { "// header", "HELLO=Hello", "  // indented", "BYE=Bye // note", "END=End" });
 
             Assert.Equal(new[] { "HELLO=Hello", "END=End" }, File.ReadAllLines(Helper.CreateTempLanguageFile(file)));

@@ -32,15 +32,6 @@ namespace Pelvotra.Tests
             Assert.True(SpinWait.SpinUntil(condition, milliseconds), "timed out");
         }
 
-        static string NewFile(string name, string text)
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "pelvotra-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            string file = Path.Combine(folder, name);
-            File.WriteAllText(file, text);
-            return file;
-        }
-
         string[] DeviceEvents()
         {
             return File.ReadAllLines(Path.Combine(PocketDevice.Folder(_serial), "events.log"));
@@ -61,7 +52,7 @@ namespace Pelvotra.Tests
         [Fact]
         public void FirmwareUploadIsWrittenAndProgrammingStarts()
         {
-            string firmware = NewFile("fw.ENC", "firmware image");
+            string firmware = TestFiles.NewFile("fw.ENC", "firmware image");
             bool sent = false;
             _device.SendFileSucess += (s, e) => sent = true;
 
@@ -77,7 +68,7 @@ namespace Pelvotra.Tests
         public void LandmarkUploadIsWrittenThenItsHeader()
         {
             // The flasher's time limit grows with the file: 20000 bytes get 15 s.
-            string landmarks = NewFile("lm.LDB", new string('L', 20000));
+            string landmarks = TestFiles.NewFile("lm.LDB", new string('L', 20000));
             bool sent = false;
             _device.SendFileSucess += (s, e) => sent = true;
 
@@ -104,7 +95,7 @@ namespace Pelvotra.Tests
         [Fact]
         public void LogsAreReadIntoTheFolder()
         {
-            string folder = Path.GetDirectoryName(NewFile("x", ""));
+            string folder = TestFiles.NewFolder();
             int received = 0;
             _device.ReceiveFileSucess += (s, e) => Interlocked.Increment(ref received);
             File.AppendAllText(Path.Combine(PocketDevice.Folder(_serial), "events.log"), "STATUS\n");
@@ -121,7 +112,7 @@ namespace Pelvotra.Tests
         [Fact]
         public void TheDownloadQueueRunsCommandsThenOneLogACall()
         {
-            string folder = Path.GetDirectoryName(NewFile("x", ""));
+            string folder = TestFiles.NewFolder();
             int received = 0;
             _device.ReceiveFileSucess += (s, e) => Interlocked.Increment(ref received);
 
@@ -143,7 +134,7 @@ namespace Pelvotra.Tests
         [Fact]
         public void ConfigurationLinesAreSentInOrder()
         {
-            string configuration = NewFile("setup.CF", "// settings\nAPN,internet\n\nINTERVAL,60\nNAME,pocket // note\nLU,ALL\n");
+            string configuration = TestFiles.NewFile("setup.CF", "// settings\nAPN,internet\n\nINTERVAL,60\nNAME,pocket // note\nLU,ALL\n");
             bool sent = false;
             _device.SendFileSucess += (s, e) => sent = true;
 

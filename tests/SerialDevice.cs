@@ -28,8 +28,7 @@ namespace Pelvotra.Tests
         public SerialDevice(string port, string options = "")
         {
             Port = port;
-            Store = Path.Combine(Path.GetTempPath(), "pelvotra-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Store);
+            Store = TestFiles.NewFolder();
             File.Delete(port);
             _socat = Process.Start(new ProcessStartInfo("socat", "pty,link=" + port + ",raw,echo=0 \"EXEC:mono " + Path.Combine(Bin, "T23Device.exe") + " --store " + Store + " " + options + "\"")
             {

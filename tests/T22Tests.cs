@@ -10,15 +10,6 @@ namespace Pelvotra.Tests
     /// </summary>
     public class T22Tests
     {
-        static string NewFile(string name, string text)
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "pelvotra-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            string file = Path.Combine(folder, name);
-            File.WriteAllText(file, text);
-            return file;
-        }
-
         static void WithT22(string port, Action<SerialDevice, ConnectedT22> test)
         {
             // The loaders are started as flashtool/..., relative to the working folder.
@@ -49,8 +40,8 @@ namespace Pelvotra.Tests
         {
             WithT22("COM32", (device, t22) =>
             {
-                string firmware = NewFile("fw.bin", "firmware");
-                string language = NewFile("en.LF", "language");
+                string firmware = TestFiles.NewFile("fw.bin", "firmware");
+                string language = TestFiles.NewFile("en.LF", "language");
 
                 t22.UploadFile(firmware);
                 SerialDevice.WaitFor(() => !t22.IsBusy, 10000);
@@ -74,7 +65,7 @@ namespace Pelvotra.Tests
 
                 SerialDevice.WaitFor(() => (t22.Response ?? "").Contains("Loading Failed!"), 10000);
                 Assert.Contains("Exit Code: 2", t22.Response);
-                Assert.Throws<ArgumentException>(() => t22.UploadFile(NewFile("notes.txt", "")));
+                Assert.Throws<ArgumentException>(() => t22.UploadFile(TestFiles.NewFile("notes.txt", "")));
             });
         }
 
@@ -83,7 +74,7 @@ namespace Pelvotra.Tests
         {
             WithT22("COM34", (device, t22) =>
             {
-                t22.LoadConfiguration(NewFile("setup.CF", "\r\n  \r\nAPN,internet\r\nINTERVAL,60\r\n"));
+                t22.LoadConfiguration(TestFiles.NewFile("setup.CF", "\r\n  \r\nAPN,internet\r\nINTERVAL,60\r\n"));
 
                 SerialDevice.WaitFor(() => device.Received.Length == 1, 5000);
                 Assert.Equal("$PFST,APN,internet", device.Received[0]);

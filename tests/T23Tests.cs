@@ -27,15 +27,6 @@ namespace Pelvotra.Tests
             return server;
         }
 
-        static string NewFile(string name, string text)
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "pelvotra-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            string file = Path.Combine(folder, name);
-            File.WriteAllText(file, text);
-            return file;
-        }
-
         static void WaitFor(Func<bool> condition, int milliseconds = 30000)
         {
             SerialDevice.WaitFor(condition, milliseconds);
@@ -99,8 +90,8 @@ namespace Pelvotra.Tests
             {
                 var statuses = new BlockingCollection<Status>();
                 gateway.DeviceStatusChanged += (s, e) => statuses.Add(e.State);
-                string language = NewFile("en.LF", string.Join("\r\n", Enumerable.Range(0, 300).Select(i => "TEXT" + i + "=Text " + i)));
-                string landmarks = NewFile("places.LDB", new string('P', 3000));
+                string language = TestFiles.NewFile("en.LF", string.Join("\r\n", Enumerable.Range(0, 300).Select(i => "TEXT" + i + "=Text " + i)));
+                string landmarks = TestFiles.NewFile("places.LDB", new string('P', 3000));
 
                 gateway.UploadFileT23(language);
                 WaitFor(() => statuses.Contains(Status.FileUploaded));
@@ -119,7 +110,7 @@ namespace Pelvotra.Tests
         {
             WithGateway("COM24", (device, gateway) =>
             {
-                string firmware = NewFile("fw.BIN", new string('F', 2000));
+                string firmware = TestFiles.NewFile("fw.BIN", new string('F', 2000));
 
                 gateway.UploadFileT23(firmware);
 
@@ -136,7 +127,7 @@ namespace Pelvotra.Tests
             {
                 var statuses = new BlockingCollection<Status>();
                 gateway.DeviceStatusChanged += (s, e) => statuses.Add(e.State);
-                string configuration = NewFile("setup.CF", "// setup\r\nAPN,internet\r\ntm_echo applying\r\n\r\nINTERVAL,60\r\nLU,ALL\r\n");
+                string configuration = TestFiles.NewFile("setup.CF", "// setup\r\nAPN,internet\r\ntm_echo applying\r\n\r\nINTERVAL,60\r\nLU,ALL\r\n");
 
                 gateway.LoadConfiguration(configuration);
 
@@ -153,14 +144,14 @@ namespace Pelvotra.Tests
             {
                 var statuses = new BlockingCollection<Status>();
                 gateway.DeviceStatusChanged += (s, e) => statuses.Add(e.State);
-                string folder = Path.GetDirectoryName(NewFile("x", ""));
+                string folder = TestFiles.NewFolder();
 
                 gateway.DownloadMultipleFiles(folder);
 
                 WaitFor(() => device.Received.Contains("log, download"), 60000);
                 WaitFor(() => statuses.Count(s => s == Status.DeviceLogsSaved) == 3);
                 string date = DateTime.Now.ToString("yyyy-MM-dd_");
-                string[] files = Directory.GetFiles(folder).Select(Path.GetFileName).Where(f => f != "x").OrderBy(f => f).ToArray();
+                string[] files = Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(f => f).ToArray();
                 Assert.True(3 == files.Length, string.Join(", ", files));
                 Assert.StartsWith("AppLog_356000000000026_" + date, files[0]);
                 Assert.StartsWith("DumLog_356000000000026_" + date, files[1]);
@@ -194,7 +185,7 @@ namespace Pelvotra.Tests
             using (var t23 = new ConnectedT23("COM28"))
             {
                 SerialDataReceivedPump.Start(t23.Port);
-                string folder = Path.GetDirectoryName(NewFile("x", ""));
+                string folder = TestFiles.NewFolder();
                 bool ready = false, received = false;
                 t23.ReceiveFile += (s, e) => ready = true;
                 t23.ReceiveFileSucess += (s, e) => received = true;
