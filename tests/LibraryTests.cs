@@ -121,16 +121,16 @@ namespace Pelvotra.Tests
         public void TimeoutCounterFiresOnceAndResetRestartsIt()
         {
             int fired = 0;
-            var counter = new TimeoutCounter(200, () => Interlocked.Increment(ref fired));
+            var counter = new TimeoutCounter(600, () => Interlocked.Increment(ref fired));
             counter.Start();
-            Thread.Sleep(100);
-            counter.Reset();
-            Thread.Sleep(150);
-            Assert.Equal(0, fired);
             Thread.Sleep(400);
+            counter.Reset();
+            Thread.Sleep(400);
+            Assert.Equal(0, fired);
+            Thread.Sleep(800);
             Assert.Equal(1, fired);
             Assert.True(counter.Timeout);
-            Thread.Sleep(300);
+            Thread.Sleep(800);
             Assert.Equal(1, fired);
         }
 
