@@ -186,12 +186,11 @@ namespace Pelvotra.Tests
             {
                 SerialDataReceivedPump.Start(t23.Port);
                 string folder = TestFiles.NewFolder();
-                bool ready = false, received = false;
-                t23.ReceiveFile += (s, e) => ready = true;
+                bool received = false;
                 t23.ReceiveFileSucess += (s, e) => received = true;
 
                 t23.SendCommand("gpslog, download", true, true);
-                WaitFor(() => ready, 5000);
+                WaitFor(() => t23.CurrentMode == ConnectedPelvotraDeviceBase.Mode.Receive, 5000);
                 t23.GetLog(folder);
 
                 WaitFor(() => received);
