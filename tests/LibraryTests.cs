@@ -49,7 +49,7 @@ namespace Pelvotra.Tests
         [Fact]
         public void FirmwareTailIsReadFromAFile()
         {
-            string file = Path.Combine(TestFiles.NewFolder(), "fw.BIN");
+            string file = Path.Combine(TestHelpers.NewFolder(), "fw.BIN");
             File.WriteAllBytes(file, new byte[100].Concat(Tail(3, 2, 6, 5, 'B', 24, 3, 7)).ToArray());
 
             var info = new FWInfo(file);
@@ -72,7 +72,7 @@ namespace Pelvotra.Tests
             Assert.False(FWInfo.IsValidTail(reserved));
             Assert.False(FWInfo.IsValidTail(new byte[13]));
 
-            var info = new FWInfo(Path.Combine(TestFiles.NewFolder(), "missing.BIN"));
+            var info = new FWInfo(Path.Combine(TestHelpers.NewFolder(), "missing.BIN"));
             Assert.False(info.IsValidTail());
             Assert.Null(info.Version);
         }
@@ -80,7 +80,7 @@ namespace Pelvotra.Tests
         [Fact]
         public void TempFirmwareFileLosesAValidTailOnly()
         {
-            string folder = TestFiles.NewFolder();
+            string folder = TestHelpers.NewFolder();
             byte[] body = Enumerable.Range(0, 10000).Select(i => (byte)(i % 251 + 1)).ToArray();
             string withTail = Path.Combine(folder, "a.BIN");
             File.WriteAllBytes(withTail, body.Concat(Tail(1, 1, 1, 2, 'A', 24, 1, 1)).ToArray());
@@ -94,7 +94,7 @@ namespace Pelvotra.Tests
         [Fact]
         public void TempLanguageFileDropsCommentLines()
         {
-            string file = Path.Combine(TestFiles.NewFolder(), "en.LF");
+            string file = Path.Combine(TestHelpers.NewFolder(), "en.LF");
             File.WriteAllLines(file, new[] { "// header", "HELLO=Hello", "  // indented", "BYE=Bye // note", "END=End" });
 
             Assert.Equal(new[] { "HELLO=Hello", "END=End" }, File.ReadAllLines(Helper.CreateTempLanguageFile(file)));

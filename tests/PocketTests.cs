@@ -27,11 +27,6 @@ namespace Pelvotra.Tests
             _device.VerboseCallback += (text, args) => _verbose.Enqueue((string)text);
         }
 
-        static void WaitFor(Func<bool> condition, int milliseconds = 20000)
-        {
-            Assert.True(SpinWait.SpinUntil(condition, milliseconds), "timed out");
-        }
-
         string[] DeviceEvents()
         {
             return File.ReadAllLines(Path.Combine(PocketDevice.Folder(_serial), "events.log"));
@@ -45,22 +40,22 @@ namespace Pelvotra.Tests
 
             _device.SendCommand("VERSION", true, true);
 
-            WaitFor(() => reply != null, 5000);
+            TestHelpers.WaitFor(() => reply != null, 5000);
             Assert.Contains("IMEI: " + PocketDevice.Imei(_serial), reply);
         }
 
         [Fact]
         public void FirmwareUploadIsWrittenAndProgrammingStarts()
         {
-            string firmware = TestFiles.NewFile("fw.ENC", "firmware image");
+            string firmware = TestHelpers.NewFile("fw.ENC", "firmware image");
             bool sent = false;
             _device.SendFileSucess += (s, e) => sent = true;
 
             _device.UploadFile(firmware);
 
-            WaitFor(() => sent);
+            TestHelpers.WaitFor(() => sent);
             Assert.Equal("firmware image", File.ReadAllText(PocketDevice.MemoryFile(_serial, "70200000")));
-            WaitFor(() => _verbose.Contains("Programming firmware."), 10000);
+            TestHelpers.WaitFor(() => _verbose.Contains("Programming firmware."), 10000);
             Assert.Equal("zof", DeviceEvents().Last());
         }
 
@@ -68,15 +63,15 @@ namespace Pelvotra.Tests
         public void LandmarkUploadIsWrittenThenItsHeader()
         {
             // The flasher's time limit grows with the file: 20000 bytes get 15 s.
-            string landmarks = TestFiles.NewFile("lm.LDB", new string('L', 20000));
+            string landmarks = TestHelpers.NewFile("lm.LDB", new string('L', 20000));
             bool sent = false;
             _device.SendFileSucess += (s, e) => sent = true;
 
             _device.UploadFile(landmarks);
 
-            WaitFor(() => sent);
+            TestHelpers.WaitFor(() => sent);
             Assert.Equal(new string('L', 20000), File.ReadAllText(PocketDevice.MemoryFile(_serial, "70580032")));
-            WaitFor(() => _verbose.Contains("Landmark upload done."), 20000);
+            TestHelpers.WaitFor(() => _verbose.Contains("Landmark upload done."), 20000);
             Assert.Equal(new byte[0x32], File.ReadAllBytes(PocketDevice.MemoryFile(_serial, "70580000")));
         }
 
@@ -88,22 +83,22 @@ namespace Pelvotra.Tests
 
             _device.UploadFile(Path.Combine(Path.GetTempPath(), "missing-" + _serial + ".ENC"));
 
-            WaitFor(() => failed);
+            TestHelpers.WaitFor(() => failed);
             Assert.Contains("Failed to upload firmware.", _verbose);
         }
 
         [Fact]
         public void LogsAreReadIntoTheFolder()
         {
-            string folder = TestFiles.NewFolder();
+            string folder = TestHelpers.NewFolder();
             int received = 0;
             _device.ReceiveFileSucess += (s, e) => Interlocked.Increment(ref received);
             File.AppendAllText(Path.Combine(PocketDevice.Folder(_serial), "events.log"), "STATUS\n");
 
             _device.GetLog(folder, 41);
-            WaitFor(() => received == 1);
+            TestHelpers.WaitFor(() => received == 1);
             _device.GetLog(folder, (int)LogType.TRACELOG);
-            WaitFor(() => received == 2);
+            TestHelpers.WaitFor(() => received == 2);
 
             Assert.Equal("STATUS\n", File.ReadAllText(Path.Combine(folder, "eventlog.evb")));
             Assert.Equal("r " + _serial + "\n", File.ReadAllText(Path.Combine(folder, "tracelog.txt")));
@@ -112,19 +107,19 @@ namespace Pelvotra.Tests
         [Fact]
         public void TheDownloadQueueRunsCommandsThenOneLogACall()
         {
-            string folder = TestFiles.NewFolder();
+            string folder = TestHelpers.NewFolder();
             int received = 0;
             _device.ReceiveFileSucess += (s, e) => Interlocked.Increment(ref received);
 
             _device.GetLogs(folder, new[] { "predownloadcommands", "eventlog", "userconf" });
 
-            WaitFor(() => received == 1, 60000);
+            TestHelpers.WaitFor(() => received == 1, 60000);
             Assert.Equal(new[] { "VERSION", "STATUS", "SETTINGS", "LU,ALL", "STATUS,CONTACT", "PARAM,SHOW", "SYSREG,SHOW" }, DeviceEvents());
             Assert.True(File.Exists(Path.Combine(folder, "eventlog.evb")));
             string list = Helper.GenerateTempFilePath("pocketlogs.dat", _serial);
 
             Assert.True(_device.GetLogs(folder, list));
-            WaitFor(() => received == 2);
+            TestHelpers.WaitFor(() => received == 2);
             Assert.True(File.Exists(Path.Combine(folder, "userconf.usr")));
 
             Assert.False(_device.GetLogs(folder, list));
@@ -134,13 +129,13 @@ namespace Pelvotra.Tests
         [Fact]
         public void ConfigurationLinesAreSentInOrder()
         {
-            string configuration = TestFiles.NewFile("setup.CF", "// settings\nAPN,internet\n\nINTERVAL,60\nNAME,pocket // note\nLU,ALL\n");
+            string configuration = TestHelpers.NewFile("setup.CF", "// settings\nAPN,internet\n\nINTERVAL,60\nNAME,pocket // note\nLU,ALL\n");
             bool sent = false;
             _device.SendFileSucess += (s, e) => sent = true;
 
             _device.LoadConfiguration(configuration);
 
-            WaitFor(() => sent);
+            TestHelpers.WaitFor(() => sent);
             Assert.Equal(new[] { "APN,internet", "INTERVAL,60", "LU,ALL" }, DeviceEvents());
             Assert.False(_device.IsBusy);
         }

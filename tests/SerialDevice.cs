@@ -28,7 +28,7 @@ namespace Pelvotra.Tests
         public SerialDevice(string port, string options = "")
         {
             Port = port;
-            Store = TestFiles.NewFolder();
+            Store = TestHelpers.NewFolder();
             File.Delete(port);
             _socat = Process.Start(new ProcessStartInfo("socat", "pty,link=" + port + ",raw,echo=0 \"EXEC:mono " + Path.Combine(Bin, "T23Device.exe") + " --store " + Store + " " + options + "\"")
             {
@@ -54,11 +54,6 @@ namespace Pelvotra.Tests
         public string[] Received
         {
             get { return Log.Split('\n').Where(l => l.StartsWith("received: ")).Select(l => l.Substring(10).TrimEnd('\r')).ToArray(); }
-        }
-
-        public static void WaitFor(Func<bool> condition, int milliseconds = 20000)
-        {
-            Assert.True(SpinWait.SpinUntil(condition, milliseconds), "timed out");
         }
 
         public void Dispose()

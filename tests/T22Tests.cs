@@ -29,7 +29,7 @@ namespace Pelvotra.Tests
             {
                 t22.SendCommand("VER", false, false);
 
-                SerialDevice.WaitFor(() => (t22.Response ?? "").Contains("$PFST,VER,OK"), 5000);
+                TestHelpers.WaitFor(() => (t22.Response ?? "").Contains("$PFST,VER,OK"), 5000);
                 Assert.StartsWith("VER>", t22.Response);
                 Assert.Equal(new[] { "$PFST,VER" }, device.Received);
             });
@@ -40,19 +40,19 @@ namespace Pelvotra.Tests
         {
             WithT22("COM32", (device, t22) =>
             {
-                string firmware = TestFiles.NewFile("fw.bin", "firmware");
-                string language = TestFiles.NewFile("en.LF", "language");
+                string firmware = TestHelpers.NewFile("fw.bin", "firmware");
+                string language = TestHelpers.NewFile("en.LF", "language");
 
                 t22.UploadFile(firmware);
-                SerialDevice.WaitFor(() => !t22.IsBusy, 10000);
+                TestHelpers.WaitFor(() => !t22.IsBusy, 10000);
                 t22.UploadFile(language);
-                SerialDevice.WaitFor(() => !t22.IsBusy && t22.Response.Split(new[] { "Loading Successful!" }, StringSplitOptions.None).Length == 3, 10000);
+                TestHelpers.WaitFor(() => !t22.IsBusy && t22.Response.Split(new[] { "Loading Successful!" }, StringSplitOptions.None).Length == 3, 10000);
 
                 Assert.True(t22.Port.IsOpen);
                 Assert.Equal("firmware", File.ReadAllText(Path.Combine("flashtool", "COM32", "fw.bin")));
                 Assert.Equal("language", File.ReadAllText(Path.Combine("flashtool", "COM32", "en.LF")));
                 t22.SendCommand("STATUS", true, true);
-                SerialDevice.WaitFor(() => t22.Response.Contains("$PFST,STATUS,OK"), 5000);
+                TestHelpers.WaitFor(() => t22.Response.Contains("$PFST,STATUS,OK"), 5000);
             });
         }
 
@@ -63,9 +63,9 @@ namespace Pelvotra.Tests
             {
                 t22.UploadFile(Path.Combine(Path.GetTempPath(), "missing.FLS"));
 
-                SerialDevice.WaitFor(() => (t22.Response ?? "").Contains("Loading Failed!"), 10000);
+                TestHelpers.WaitFor(() => (t22.Response ?? "").Contains("Loading Failed!"), 10000);
                 Assert.Contains("Exit Code: 2", t22.Response);
-                Assert.Throws<ArgumentException>(() => t22.UploadFile(TestFiles.NewFile("notes.txt", "")));
+                Assert.Throws<ArgumentException>(() => t22.UploadFile(TestHelpers.NewFile("notes.txt", "")));
             });
         }
 
@@ -74,9 +74,9 @@ namespace Pelvotra.Tests
         {
             WithT22("COM34", (device, t22) =>
             {
-                t22.LoadConfiguration(TestFiles.NewFile("setup.CF", "\r\n  \r\nAPN,internet\r\nINTERVAL,60\r\n"));
+                t22.LoadConfiguration(TestHelpers.NewFile("setup.CF", "\r\n  \r\nAPN,internet\r\nINTERVAL,60\r\n"));
 
-                SerialDevice.WaitFor(() => device.Received.Length == 1, 5000);
+                TestHelpers.WaitFor(() => device.Received.Length == 1, 5000);
                 Assert.Equal("$PFST,APN,internet", device.Received[0]);
             });
         }

@@ -29,7 +29,7 @@ namespace Pelvotra.Tests
 
         static void WaitFor(Func<bool> condition, int milliseconds = 30000)
         {
-            SerialDevice.WaitFor(condition, milliseconds);
+            TestHelpers.WaitFor(condition, milliseconds);
         }
 
         /// <summary>Runs a device stand-in and a gateway on it, connected to its client.</summary>
@@ -90,8 +90,8 @@ namespace Pelvotra.Tests
             {
                 var statuses = new BlockingCollection<Status>();
                 gateway.DeviceStatusChanged += (s, e) => statuses.Add(e.State);
-                string language = TestFiles.NewFile("en.LF", string.Join("\r\n", Enumerable.Range(0, 300).Select(i => "TEXT" + i + "=Text " + i)));
-                string landmarks = TestFiles.NewFile("places.LDB", new string('P', 3000));
+                string language = TestHelpers.NewFile("en.LF", string.Join("\r\n", Enumerable.Range(0, 300).Select(i => "TEXT" + i + "=Text " + i)));
+                string landmarks = TestHelpers.NewFile("places.LDB", new string('P', 3000));
 
                 gateway.UploadFileT23(language);
                 WaitFor(() => statuses.Contains(Status.FileUploaded));
@@ -110,7 +110,7 @@ namespace Pelvotra.Tests
         {
             WithGateway("COM24", (device, gateway) =>
             {
-                string firmware = TestFiles.NewFile("fw.BIN", new string('F', 2000));
+                string firmware = TestHelpers.NewFile("fw.BIN", new string('F', 2000));
 
                 gateway.UploadFileT23(firmware);
 
@@ -127,7 +127,7 @@ namespace Pelvotra.Tests
             {
                 var statuses = new BlockingCollection<Status>();
                 gateway.DeviceStatusChanged += (s, e) => statuses.Add(e.State);
-                string configuration = TestFiles.NewFile("setup.CF", "// setup\r\nAPN,internet\r\ntm_echo applying\r\n\r\nINTERVAL,60\r\nLU,ALL\r\n");
+                string configuration = TestHelpers.NewFile("setup.CF", "// setup\r\nAPN,internet\r\ntm_echo applying\r\n\r\nINTERVAL,60\r\nLU,ALL\r\n");
 
                 gateway.LoadConfiguration(configuration);
 
@@ -144,7 +144,7 @@ namespace Pelvotra.Tests
             {
                 var statuses = new BlockingCollection<Status>();
                 gateway.DeviceStatusChanged += (s, e) => statuses.Add(e.State);
-                string folder = TestFiles.NewFolder();
+                string folder = TestHelpers.NewFolder();
 
                 gateway.DownloadMultipleFiles(folder);
 
@@ -185,7 +185,7 @@ namespace Pelvotra.Tests
             using (var t23 = new ConnectedT23("COM28"))
             {
                 SerialDataReceivedPump.Start(t23.Port);
-                string folder = TestFiles.NewFolder();
+                string folder = TestHelpers.NewFolder();
                 bool received = false;
                 t23.ReceiveFileSucess += (s, e) => received = true;
 

@@ -1,9 +1,11 @@
 using System;
 using System.IO;
+using System.Threading;
+using Xunit;
 
 namespace Pelvotra.Tests
 {
-    static class TestFiles
+    static class TestHelpers
     {
         public static string NewFolder()
         {
@@ -17,6 +19,11 @@ namespace Pelvotra.Tests
             string file = Path.Combine(NewFolder(), name);
             File.WriteAllText(file, text);
             return file;
+        }
+
+        public static void WaitFor(Func<bool> condition, int milliseconds = 20000)
+        {
+            Assert.True(SpinWait.SpinUntil(condition, milliseconds), "timed out");
         }
     }
 }
