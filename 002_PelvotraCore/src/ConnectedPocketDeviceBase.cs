@@ -687,6 +687,7 @@ namespace Pelvotra.Core
         /// <param name="newEncoding"></param>
         public void SetDeviceEncoding(Encoding newEncoding)
         {
+            _encoding = newEncoding;
         }
         #endregion
 

@@ -384,6 +384,8 @@ namespace Pelvotra.Manager.Pocket
             // Connect client
             _client = new Client();
             _client.MessageReceivedHandler += TCPMessageReceived;
+            DeviceArrived += PelvotraDeviceArrived;
+            DeviceRemoved += PelvotraDeviceRemoved;
 
             if (_debug)
             {
@@ -420,6 +422,7 @@ namespace Pelvotra.Manager.Pocket
 
                             StartClientObserver();
                             Visibility = System.Windows.Visibility.Hidden;
+                            new WindowInteropHelper(this).EnsureHandle();
                             UnlockControls();
                         }
                         else
@@ -527,6 +530,10 @@ namespace Pelvotra.Manager.Pocket
                     break;
                 case ApplicationAction.KeepAlive:
                     StartClientObserver();
+                    break;
+                case ApplicationAction.Show:
+                    Action showCaller = delegate() { this.Show(); };
+                    this.Dispatcher.BeginInvoke(showCaller);
                     break;
                 case ApplicationAction.Hide:
                     Action actionCaller1 = delegate() { this.Hide(); };
@@ -1151,6 +1158,11 @@ namespace Pelvotra.Manager.Pocket
         /// </summary>
         private void DeviceReceiveFileSuccess(object sender, EventArgs args)
         {
+            if (_client.IsConnected)
+            {
+                String request = TMMessage.CreateMessage("host", _uid, _serialNumber, DestinationLevel.Application, HostAction.DeviceDownloadSucess, "");
+                _client.Send(request);
+            }
         }
 
         private void DeviceBusy(object sender, EventArgs args)
@@ -1906,8 +1918,6 @@ namespace Pelvotra.Manager.Pocket
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            DeviceArrived += PelvotraDeviceArrived;
-            DeviceRemoved += PelvotraDeviceRemoved;
             List<String> deviceList = this.EnumeratePocketDevices();
 
             if (deviceList.Count > 0)

@@ -77,6 +77,12 @@ namespace Pelvotra.Manager.UI
             }
             foreach (string port in _gateways.Keys.Where(p => !plugged.Contains(p)).ToList())
             {
+                // A Pocket re-enumerates during flasher work: its gateway expects that many disconnects.
+                if (_gateways[port].IgnoreDeviceDisconnectCount > 0)
+                {
+                    _gateways[port].IgnoreDeviceDisconnectCount--;
+                    continue;
+                }
                 _reloadQueues.Remove(_gateways[port]);
                 _gateways.Remove(port);
                 _deviceManager.RemoveDevice(port);
