@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Pelvotra.Auxiliary;
 using Pelvotra.Core;
@@ -138,6 +139,25 @@ namespace Pelvotra.Tests
             TestHelpers.WaitFor(() => sent);
             Assert.Equal(new[] { "APN,internet", "INTERVAL,60", "LU,ALL" }, DeviceEvents());
             Assert.False(_device.IsBusy);
+        }
+
+        [Fact]
+        public void ADisposedDeviceSurvivesACollection()
+        {
+            WeakReference disposed = DisposeADevice(_serial);
+
+            // The test host swallows a finalizer's exception; nothing may be left for a finalizer.
+            GC.Collect();
+            Assert.False(disposed.IsAlive);
+            GC.WaitForPendingFinalizers();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static WeakReference DisposeADevice(string serial)
+        {
+            var device = new ConnectedPocket(serial);
+            device.Dispose();
+            return new WeakReference(device, true);
         }
     }
 }

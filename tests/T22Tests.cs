@@ -70,14 +70,15 @@ namespace Pelvotra.Tests
         }
 
         [Fact]
-        public void AConfigurationSendsItsFirstLine()
+        public void AConfigurationSendsEveryLineOneAfterEachReplyAndEndsNotBusy()
         {
             WithT22("COM34", (device, t22) =>
             {
-                t22.LoadConfiguration(TestHelpers.NewFile("setup.CF", "\r\n  \r\nAPN,internet\r\nINTERVAL,60\r\n"));
+                t22.LoadConfiguration(TestHelpers.NewFile("setup.CF", "\r\n  \r\nAPN,internet\r\nINTERVAL,60\r\nLU,ALL\r\n"));
 
-                TestHelpers.WaitFor(() => device.Received.Length == 1, 5000);
-                Assert.Equal("$PFST,APN,internet", device.Received[0]);
+                TestHelpers.WaitFor(() => !t22.IsBusy, 5000);
+                Assert.Equal(new[] { "$PFST,APN,internet", "$PFST,INTERVAL,60", "$PFST,LU,ALL" }, device.Received);
+                Assert.EndsWith("$PFST,LU,ALL,OK\r\n", t22.Response);
             });
         }
     }

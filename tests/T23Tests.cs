@@ -163,6 +163,24 @@ namespace Pelvotra.Tests
         }
 
         [Fact]
+        public void AfterALanguageUploadGetLogsWritesEveryLog()
+        {
+            WithGateway("COM29", (device, gateway) =>
+            {
+                var statuses = new BlockingCollection<Status>();
+                gateway.DeviceStatusChanged += (s, e) => statuses.Add(e.State);
+                gateway.UploadFileT23(TestHelpers.NewFile("fr.LF", "TEXT0=Texte 0"));
+                WaitFor(() => (gateway.Response ?? "").Contains("File Transfer Succesful!"));
+                string folder = TestHelpers.NewFolder();
+
+                gateway.DownloadMultipleFiles(folder);
+
+                WaitFor(() => statuses.Count(s => s == Status.DeviceLogsSaved) == 3, 60000);
+                Assert.Equal(3, Directory.GetFiles(folder).Length);
+            });
+        }
+
+        [Fact]
         public void ReflashingTheBootloaderAsksForTheFirmware()
         {
             WithGateway("COM27", (device, gateway) =>

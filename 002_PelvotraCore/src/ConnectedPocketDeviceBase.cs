@@ -704,6 +704,7 @@ namespace Pelvotra.Core
             // unchanged.
             IsConnected = false;
             _disposed = true;
+            GC.SuppressFinalize(this);
         }
 
         #endregion

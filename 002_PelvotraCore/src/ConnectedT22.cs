@@ -102,10 +102,10 @@ namespace Pelvotra.Core
         }
       }
 
-      // Only the first line is sent here and the rest stay queued. An empty or all-blank file
-      // leaves the queue empty, so Dequeue throws InvalidOperationException.
-      SendCommand(_configQueue.Dequeue(), true, true);
+      // The first line is sent here; PortDataReceived sends the rest, one after each reply.
+      // An empty or all-blank file leaves the queue empty, so Dequeue throws InvalidOperationException.
       IsBusy = true;
+      SendCommand(_configQueue.Dequeue(), true, true);
     }
 
     #endregion
@@ -139,6 +139,16 @@ namespace Pelvotra.Core
       _bytesRead = Port.Read(_readBuffer, 0, _readSize);
 
       CommandResponse(_readBuffer,_bytesRead, true);
+
+      // The port is closed while a loader runs, so a busy device here is loading a configuration:
+      // a whole reply line lets the next queued line go, and the reply to the last one ends it.
+      if(IsBusy && _bytesRead > 0 && _readBuffer[_bytesRead - 1] == '\n')
+      {
+        if(_configQueue.Count > 0)
+          SendCommand(_configQueue.Dequeue(), true, true);
+        else
+          IsBusy = false;
+      }
     }
 
     private ProcessStartInfo GetBINStartInfo(string filePath)

@@ -637,12 +637,14 @@ namespace Pelvotra.Core
             {
                 if (_isBIN && !_isBootLoaderMode)
                 {
+                    _isBIN = false;
                     _sleepAction.BeginInvoke(500, UpgradeCallback, null);
                     _sleepAction.BeginInvoke(2000, DeleteTempFWCallback, _fwFilePath);
 
                 }
                 else if (_isLF)
                 {
+                    _isLF = false;
 
                     _sleepAction.BeginInvoke(500, DeleteTempLanguageCallback, _languageFilePath);
                 }
