@@ -3,7 +3,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Threading;
+using System.Threading.Tasks;
 
 public enum NVGHID_CHANNEL_E
 {
@@ -57,6 +57,9 @@ public static class Navigil
     private static IntPtr _callbackData;
     private static RegisterRawDataCallbackDelegate _rawDataCallback;
     private static DateTime _reprogramStarted = DateTime.MaxValue;
+    // The device takes one command at a time: each command runs once the one sent before it is answered.
+    private static readonly object _commandLock = new object();
+    private static Task _lastCommand = Task.FromResult(0);
 
     public static bool Init()
     {
@@ -89,23 +92,26 @@ public static class Navigil
     {
         string serial = _serial;
         RegisterRawDataCallbackDelegate callback = _rawDataCallback;
-        ThreadPool.QueueUserWorkItem(state =>
+        lock (_commandLock)
         {
-            byte[] reply = Encoding.UTF8.GetBytes(PocketDevice.Execute(serial, command) + Environment.NewLine);
-            IntPtr data = Marshal.AllocHGlobal(reply.Length);
-            try
+            _lastCommand = _lastCommand.ContinueWith(previous =>
             {
-                Marshal.Copy(reply, 0, data, reply.Length);
-                if (callback != null)
+                byte[] reply = Encoding.UTF8.GetBytes(PocketDevice.Execute(serial, command) + Environment.NewLine);
+                IntPtr data = Marshal.AllocHGlobal(reply.Length);
+                try
                 {
-                    callback(_callbackData, (byte)NVGHID_CHANNEL_E.NVGHID_CHANNEL_COMMAND, data, reply.Length);
+                    Marshal.Copy(reply, 0, data, reply.Length);
+                    if (callback != null)
+                    {
+                        callback(_callbackData, (byte)NVGHID_CHANNEL_E.NVGHID_CHANNEL_COMMAND, data, reply.Length);
+                    }
                 }
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(data);
-            }
-        });
+                finally
+                {
+                    Marshal.FreeHGlobal(data);
+                }
+            });
+        }
         return 0;
     }
 
