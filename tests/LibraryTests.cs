@@ -71,10 +71,15 @@ namespace Pelvotra.Tests
             reserved[9] = 1;
             Assert.False(FWInfo.IsValidTail(reserved));
             Assert.False(FWInfo.IsValidTail(new byte[13]));
+            Assert.False(FWInfo.IsValidTail(Tail(0, 2, 6, 5, 'B', 24, 3, 7)));
+            Assert.False(FWInfo.IsValidTail(Tail(3, 0, 6, 5, 'B', 24, 3, 7)));
 
             var info = new FWInfo(Path.Combine(TestHelpers.NewFolder(), "missing.BIN"));
             Assert.False(info.IsValidTail());
             Assert.Null(info.Version);
+            string shortFile = TestHelpers.NewFile("short.BIN", "FW");
+            Assert.False(new FWInfo(shortFile).IsValidTail());
+            Assert.Equal("FW", File.ReadAllText(Helper.CreateTempFWFile(shortFile)));
         }
 
         [Fact]
@@ -132,6 +137,17 @@ namespace Pelvotra.Tests
             Assert.True(counter.Timeout);
             Thread.Sleep(800);
             Assert.Equal(1, fired);
+            counter.Reset();
+            Assert.False(counter.Timeout);
+        }
+
+        [Fact]
+        public void ACounterWithoutATimerIsFinalizedQuietly()
+        {
+            var counter = new TimeoutCounter(0, null);
+            GC.SuppressFinalize(counter);
+
+            typeof(TimeoutCounter).GetMethod("Finalize", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(counter, null);
         }
 
         [Fact]

@@ -227,7 +227,7 @@ namespace Pelvotra.Auxiliary
             /// <summary>
             /// The Firmware version string pattern/regex expression to extract the major, minor and extra parts of the Firmware Version.
             /// </summary>
-            public const string PATTERN_VERSION = @"^(?<Major>\d)\.?(?<Minor>\d\d)(?<Extra>\w?)$";
+            public const string PATTERN_VERSION = @"^(?<Major>\d)\.?(?<Minor>\d\d)(?<Extra>\w{0,2})$";
             /// <summary>
             /// The length of the FW Tail 
             /// </summary>
@@ -321,10 +321,10 @@ namespace Pelvotra.Auxiliary
             if (tail.Length != Constants.LENGTH_FW_TAIL) return false;
             // Example: byte 2 = 0x32 gives device 3 (Pocket) and release type 2 (Public).
             uint targetDevice = (uint)(tail[2] & 0xF0) >> 4;
-            // Only upper bounds are checked, so a nibble of 0 passes.
-            if (targetDevice > FWTargetDevice.POCKET) return false;
+            // A nibble of 0 names no device or release type, so an all-zero tail is rejected.
+            if (targetDevice == 0 || targetDevice > FWTargetDevice.POCKET) return false;
             uint releaseType = (uint)(tail[2] & 0x0F);
-            if (releaseType > FWReleaseType.PUBLIC) return false;
+            if (releaseType == 0 || releaseType > FWReleaseType.PUBLIC) return false;
             uint buildMonth = tail[12];
             uint buildDay = tail[13];
             // Month 0..12 and day 0..31 pass. The day is not checked against the month.

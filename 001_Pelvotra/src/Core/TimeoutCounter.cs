@@ -53,7 +53,8 @@ namespace Pelvotra.Core
 
         ~TimeoutCounter()
         {
-            // If the constructor failed, _timer is null here and the finalizer throws.
+            // If the constructor failed, _timer is null and there is nothing to release.
+            if (_timer == null) return;
             _timer.Elapsed -= new ElapsedEventHandler(timerElapsed);
             _timer.Stop();
             _timer.Dispose();//Fix possible garbage collection
@@ -67,6 +68,7 @@ namespace Pelvotra.Core
             try
             {
                 _timer.Stop();
+                Timeout = false;
                 // Setting Interval again restarts the full countdown from now.
                 _timer.Interval = _timeoutTime;
                 _timer.Start();
@@ -85,6 +87,7 @@ namespace Pelvotra.Core
             try
             {
                 _timer.Stop();
+                Timeout = false;
                 _timeoutTime = timeout;
                 _timer.Interval = _timeoutTime;
                 _timer.Start();
@@ -102,6 +105,7 @@ namespace Pelvotra.Core
         {
             try
             {
+                Timeout = false;
                 _timer.Start();
             }
             catch (Exception ex)
@@ -139,7 +143,7 @@ namespace Pelvotra.Core
             try
             {
                 // The flag is set before the callback runs, and it runs on a thread-pool thread.
-                // Nothing here clears it again, so a Reset leaves it true.
+                // Start and Reset clear it again for the new countdown.
                 Timeout = true;
                 _timer.Stop();
                 
