@@ -69,6 +69,11 @@ public static class Navigil
     public static int NVGHID_Connect(int vid, int pid, string serial)
     {
         // The caller passes the serial number widened to UTF-16 bytes; the zero bytes are dropped.
+        // No device answers to an empty serial number: the connect fails with a nonzero status.
+        if (serial.Replace("\0", "") == "")
+        {
+            return 1;
+        }
         _serial = serial.Replace("\0", "");
         return 0;
     }

@@ -46,6 +46,19 @@ namespace Pelvotra.Tests
         }
 
         [Fact]
+        public void AFailedConnectIsReportedAndNotKeptOpen()
+        {
+            var device = new ConnectedPocket("");
+            var verbose = new ConcurrentQueue<string>();
+            device.VerboseCallback += (text, args) => verbose.Enqueue((string)text);
+
+            device.SendCommand("VERSION", true, true);
+            device.SendCommand("VERSION", true, true);
+
+            Assert.Equal(2, verbose.Count(text => text == "Cannot open connection. Try again later."));
+        }
+
+        [Fact]
         public void FirmwareUploadIsWrittenAndProgrammingStarts()
         {
             string firmware = TestHelpers.NewFile("fw.ENC", "firmware image");
@@ -125,6 +138,19 @@ namespace Pelvotra.Tests
 
             Assert.False(_device.GetLogs(folder, list));
             Assert.Contains("All logs download done", _verbose);
+        }
+
+        [Fact]
+        public void LogsAreDownloadedWithNoVerboseListener()
+        {
+            var device = new ConnectedPocket(_serial);
+            int received = 0;
+            device.ReceiveFileSucess += (s, e) => Interlocked.Increment(ref received);
+
+            device.GetLogs(TestHelpers.NewFolder(), new[] { "predownloadcommands", "eventlog" });
+
+            TestHelpers.WaitFor(() => received == 1, 60000);
+            Assert.Equal(7, DeviceEvents().Length);
         }
 
         [Fact]

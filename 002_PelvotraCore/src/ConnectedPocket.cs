@@ -178,7 +178,7 @@ namespace Pelvotra.Core
                     status = Navigil.NVGHID_Connect(10411, 544, tempSerialId);
                 }
 
-                if (inited || status == 0)
+                if (inited && status == 0)
                 {
                     _isConnectionOpen = true;
                     return true;
@@ -1086,6 +1086,11 @@ namespace Pelvotra.Core
             }
             catch (Exception)
             {
+                IsUploading = false;
+                if (this.SendFileFailed != null)
+                {
+                    this.SendFileFailed(this, null);
+                }
             }
         }
 
@@ -1323,10 +1328,10 @@ namespace Pelvotra.Core
                 if (VerboseCallback != null)
                 {
                     VerboseCallback(fileName + " saved to " + downloadLogInfo.Destination, null);
-                    if (this.ReceiveFileSucess != null)
-                    {
-                        this.ReceiveFileSucess(this, null);
-                    }
+                }
+                if (this.ReceiveFileSucess != null)
+                {
+                    this.ReceiveFileSucess(this, null);
                 }
             }
             else
@@ -1417,7 +1422,10 @@ namespace Pelvotra.Core
                 string command = _preDownloadLogsCommandQueue.Dequeue();
 
                 this.SendCommand(command, true, true);
-                this.VerboseCallback(command + ">", null);
+                if (VerboseCallback != null)
+                {
+                    this.VerboseCallback(command + ">", null);
+                }
             }
         }
 
@@ -1435,7 +1443,10 @@ namespace Pelvotra.Core
                 PortDataArrivedEventArgs commandEcho = new PortDataArrivedEventArgs(command + ">" + Environment.NewLine);
 
                 this.SendCommand(command, true, true);
-                this.VerboseCallback(command + ">", null);
+                if (VerboseCallback != null)
+                {
+                    this.VerboseCallback(command + ">", null);
+                }
 
                 // After the last command is sent, the handler is detached and the queue dropped.
                 // The pending log list then resumes after 1 s.

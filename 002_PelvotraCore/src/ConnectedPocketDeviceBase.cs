@@ -537,7 +537,10 @@ namespace Pelvotra.Core
             }
             catch (Exception ex)
             {
-
+                if (PortDataReceiveError != null)
+                {
+                    PortDataReceiveError(this, null);
+                }
             }
         }
 
@@ -564,12 +567,11 @@ namespace Pelvotra.Core
                 }
             };
 
+            string response = null;
             try
             {
                 proc.Start();
                 List<string> lines = new List<string>();
-
-                string response = "";
 
                 while (!proc.StandardOutput.EndOfStream)
                 {
@@ -599,7 +601,12 @@ namespace Pelvotra.Core
             }
             catch (Exception ex)
             {
-
+                // A flasher that did not run or could not be read gives the callback an empty
+                // reply. One that threw inside the callback has had its reply.
+                if (callback != null && response == null)
+                {
+                    callback(Environment.NewLine);
+                }
             }
         }
 
