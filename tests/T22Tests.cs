@@ -57,7 +57,7 @@ namespace Pelvotra.Tests
         }
 
         [Fact]
-        public void AMissingFileFailsAndAnUnknownKindIsRefused()
+        public void AMissingFileOrLoaderFailsAndAnUnknownKindIsRefused()
         {
             WithT22("COM33", (device, t22) =>
             {
@@ -66,6 +66,21 @@ namespace Pelvotra.Tests
                 TestHelpers.WaitFor(() => (t22.Response ?? "").Contains("Loading Failed!"), 10000);
                 Assert.Contains("Exit Code: 2", t22.Response);
                 Assert.Throws<ArgumentException>(() => t22.UploadFile(TestHelpers.NewFile("notes.txt", "")));
+
+                TestHelpers.WaitFor(() => t22.Port.IsOpen, 5000);
+                string loader = Path.Combine("flashtool", "t22loader.exe");
+                File.Move(loader, loader + ".away");
+                try
+                {
+                    t22.UploadFile(TestHelpers.NewFile("en.LF", "language"));
+                }
+                finally
+                {
+                    File.Move(loader + ".away", loader);
+                }
+                Assert.False(t22.IsBusy);
+                Assert.True(t22.Port.IsOpen);
+                Assert.Equal(2, t22.Response.Split(new[] { "Loading Failed!" }, StringSplitOptions.None).Length - 1);
             });
         }
 

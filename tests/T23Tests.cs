@@ -218,6 +218,18 @@ namespace Pelvotra.Tests
         }
 
         [Fact]
+        public void APacketAfterOtherBytesWritesItsPayloadOnly()
+        {
+            byte[] buffer = new byte[200];
+            buffer[5] = 0x01;
+            for (int i = 0; i < 10; i++) buffer[5 + 3 + i] = (byte)'A';
+
+            object size = typeof(ConnectedT23).GetMethod("GetWriteSize", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { buffer, 5 });
+
+            Assert.Equal(10, size);
+        }
+
+        [Fact]
         public void ManagerCommandsInAConfigurationAreHandledByTheGateway()
         {
             var gateway = new ClientGateway("COM99", Manager);

@@ -63,7 +63,18 @@ namespace Pelvotra.Core
         // LoaderProcessExited reopens it.
         if(Port.IsOpen) Port.Close();
         IsBusy = true;
-        _loaderProcess.Start();
+        try
+        {
+          _loaderProcess.Start();
+        }
+        catch(System.ComponentModel.Win32Exception ex)
+        {
+          // A loader that cannot start never exits: the load fails here and the port reopens.
+          Response += "Loading Failed!" + Environment.NewLine + ex.Message + Environment.NewLine;
+          IsBusy = false;
+          Port.Open();
+          return;
+        }
         Response += "Loading file: " + filePath + " to Pelvotra on: " + PortName + Environment.NewLine;
       }
       else
@@ -103,7 +114,8 @@ namespace Pelvotra.Core
       }
 
       // The first line is sent here; PortDataReceived sends the rest, one after each reply.
-      // An empty or all-blank file leaves the queue empty, so Dequeue throws InvalidOperationException.
+      // An empty or all-blank file leaves the queue empty, and there is nothing to send.
+      if(_configQueue.Count == 0) return;
       IsBusy = true;
       SendCommand(_configQueue.Dequeue(), true, true);
     }
@@ -134,8 +146,10 @@ namespace Pelvotra.Core
     protected override void PortDataReceived(object sender,
       System.IO.Ports.SerialDataReceivedEventArgs e)
     {
-      // This reads only what has arrived so far, so one reply may span several events.
+      // This reads only what has arrived so far, so one reply may span several events. The buffer
+      // grows to take more than it holds.
       _readSize = Port.BytesToRead;
+      if(_readSize > _readBuffer.Length) _readBuffer = new byte[_readSize];
       _bytesRead = Port.Read(_readBuffer, 0, _readSize);
 
       CommandResponse(_readBuffer,_bytesRead, true);

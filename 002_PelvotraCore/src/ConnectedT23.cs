@@ -536,6 +536,8 @@ namespace Pelvotra.Core
             try
             {
                 _readSize = Port.BytesToRead;
+                // The buffer grows to take more than it holds.
+                if (_readSize > _readBuffer.Length) _readBuffer = new byte[_readSize];
                 _bytesRead = Port.Read(_readBuffer, 0, _readSize);
             }
             catch (IndexOutOfRangeException)
@@ -780,7 +782,7 @@ namespace Pelvotra.Core
                 {
                     _timeout.Stop();
                     _isDownloading = false;
-                    _isDownloadAutomated = true;
+                    _isDownloadAutomated = false;
                     IsBusy = false;
                     _timeout.Elapsed -= TimeoutDownloadCallback;
                     _timeout.Dispose();
@@ -891,6 +893,7 @@ namespace Pelvotra.Core
                     _receiveStream = null;
                     _sequenceNumber = 0;
                     _errors = 0;
+                    _receiveProcessedSize = 0;
 
                     Port.Write(_ack, 0, _ack.Length);
                     Port.Encoding = _encoding;
@@ -1046,7 +1049,8 @@ namespace Pelvotra.Core
             {
                 size--;
             }
-            size -= SIZE_CRC;
+            // The count is of the payload alone, so the packet's offset in the buffer comes off too.
+            size -= SIZE_CRC + offset;
 
             return size;
         }
