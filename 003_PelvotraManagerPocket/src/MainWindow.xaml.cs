@@ -447,6 +447,7 @@ namespace Pelvotra.Manager.Pocket
             mnuReceiveFileTracelog.IsEnabled = false;
             mnuReceiveFileUserconf.IsEnabled = false;
             mnuReceiveFileSmsbuffer.IsEnabled = false;            
+            mnuDownloadLogs.IsEnabled = false;
             Title = "Pelvotra Manager Pocket Client - Disconnected";
         }
 
@@ -494,10 +495,10 @@ namespace Pelvotra.Manager.Pocket
                     int destLevel = Convert.ToInt32(TCPMessage.GetHeaderValue("destLevel"));
                     int action = Convert.ToInt32(TCPMessage.GetHeaderValue("action"));
 
-                    // Return if message is not addressed to this particular uid
+                    // Skip a message that is not addressed to this particular uid
                     if (!TCPMessage.IsForMe(_uid))
                     {
-                        break;
+                        continue;
                     }
 
                     // Perform operation based on destination level
@@ -594,6 +595,7 @@ namespace Pelvotra.Manager.Pocket
                     mnuReceiveFileTracelog.IsEnabled = false;
                     mnuReceiveFileUserconf.IsEnabled = false;
                     mnuReceiveFileSmsbuffer.IsEnabled = false;                    
+                    mnuDownloadLogs.IsEnabled = false;
                     Title = "Pelvotra Manager Pocket Client - Disconnected";
                 })
                 );
@@ -621,6 +623,7 @@ namespace Pelvotra.Manager.Pocket
                     mnuReceiveFileTracelog.IsEnabled = true;
                     mnuReceiveFileUserconf.IsEnabled = true;
                     mnuReceiveFileSmsbuffer.IsEnabled = true;                    
+                    mnuDownloadLogs.IsEnabled = true;
                     Title = "Pelvotra Manager Pocket Client - Connected";
 
                     #endregion
@@ -1472,9 +1475,9 @@ namespace Pelvotra.Manager.Pocket
                         InitDevice(serialNumber);
                     }
 
-                    // Controls are unlocked only when no pending download was started. A started
-                    // download leaves the controls locked.
-                    if (!ProcessPendingFileDownload())
+                    // Controls are unlocked only when a device was created and no pending download
+                    // was started. A started download leaves the controls locked.
+                    if (_device != null && !ProcessPendingFileDownload())
                     {
                         UnlockControls();
                     }
@@ -1769,6 +1772,10 @@ namespace Pelvotra.Manager.Pocket
                     {
                         _ignoreDeviceDisconnectCount = 4;
                     }
+                    else if (Path.GetExtension(_ofd.FileName).ToUpper().Equals(".ENC", StringComparison.OrdinalIgnoreCase))
+                    {
+                        _ignoreDeviceDisconnectCount = 3;
+                    }
                     else
                     {
                         _ignoreDeviceDisconnectCount = 2;
@@ -1928,7 +1935,7 @@ namespace Pelvotra.Manager.Pocket
                 InitDevice(serialNumber);
 
                 // As on arrival, controls stay locked while a pending download is in progress.
-                if (!ProcessPendingFileDownload())
+                if (_device != null && !ProcessPendingFileDownload())
                 {
                     UnlockControls();
                 }
