@@ -62,8 +62,12 @@ namespace Pelvotra.Tests
             {
                 bool arrived = false;
                 gateway.IMEIArrived += (s, e) => arrived = true;
+                object lifetimeSender = null;
+                new DeviceLifetime(ref gateway).IMEIArrived += (s, e) => lifetimeSender = s;
 
                 WaitFor(() => arrived);
+                WaitFor(() => lifetimeSender != null);
+                Assert.Same(gateway, lifetimeSender);
                 Assert.Equal("Pelvotra T23", gateway.Name);
                 Assert.Equal("6.05B", gateway.Firmware);
                 Assert.Equal("356000000000021", gateway.IMEI);
@@ -134,6 +138,7 @@ namespace Pelvotra.Tests
                 WaitFor(() => statuses.Contains(Status.ConfigurationLoaded));
                 Assert.Equal(new[] { "APN,internet", "INTERVAL,60", "LU,ALL" }, device.Received.Where(r => !r.Equals("version", StringComparison.OrdinalIgnoreCase)));
                 Assert.Contains("applying" + Environment.NewLine, gateway.Response);
+                File.WriteAllText(configuration, "");
             });
         }
 

@@ -14,13 +14,13 @@ namespace Pelvotra.Manager.UI
                                 object parameter, System.Globalization.CultureInfo culture)
         {
             Brush brush = System.Windows.Media.Brushes.AntiqueWhite;
-            if (value.GetType() == typeof(string))
+            if (value is string)
             {
                 Color clrGradientStart = new Color();
                 Color clrGradientStop = new Color();
-                // The name is compared in upper case, so the style name matches regardless of its
-                // case.
-                switch (value.ToString().ToUpper())
+                // The name is compared in invariant upper case, so the style name matches
+                // regardless of its case or the culture.
+                switch (value.ToString().ToUpperInvariant())
                 {
                     case "LINEARVERTICALREDPINK":
                         clrGradientStart.R = 211;

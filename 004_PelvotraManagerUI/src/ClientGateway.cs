@@ -502,16 +502,16 @@ namespace Pelvotra.Manager.UI {
         }
 
         /// <summary>
-        /// The close message is built before _portName is cleared, so its header still carries the
-        /// port. The Send call afterwards receives the emptied _portName.
+        /// The close message is sent to the port before _portName is cleared, and the gateway stops
+        /// listening to the shared server.
         /// </summary>
         public void Dispose()
         {
             string response = TMMessage.CreateMessage(_clientUID, "host", _portName, DestinationLevel.Application, ApplicationAction.KillProcess, "");
+            _communication.Send(_portName, response);
+            _communication.MessageReceivedHandler -= MessageReceived;
             _clientUID = "";
             _portName = "";
-
-            _communication.Send(_portName, response);
             
             if(_queryVersion != null)
             {
@@ -531,8 +531,7 @@ namespace Pelvotra.Manager.UI {
 
         /// <summary>
         /// Echoed commands are appended to Response as "cmd&gt;" lines and to the device session
-        /// log when the IMEI is known. The whole original message is sent once for each root
-        /// element that has content, so a message with several roots is sent several times.
+        /// log when the IMEI is known. Each root element that has content is sent on its own.
         /// </summary>
         public void SendMessage(string message, bool echoCommand, bool echoResponse) {
             List<string> messages = TMMessage.ResolveMultipleRoot(message);
@@ -552,7 +551,7 @@ namespace Pelvotra.Manager.UI {
                             }
                             Response += loggingMessage;
                         }
-                        _communication.Send(_portName, message);
+                        _communication.Send(_portName, singleMessage);
                     }
                 }
             }
@@ -583,7 +582,7 @@ namespace Pelvotra.Manager.UI {
                             }
                             Response += loggingMessage;
                         }
-                        _communication.Send(_portName, message);
+                        _communication.Send(_portName, singleMessage);
                     }
                 }
             }
@@ -607,12 +606,11 @@ namespace Pelvotra.Manager.UI {
         }
 
         /// <summary>
-        /// Messages for other ports are dropped, and the first foreign message stops processing of
-        /// any roots after it. ToArray is called before the null check, so a null result from
-        /// ResolveMultipleRoot would throw before the check runs.
+        /// Messages for other ports are skipped, and the roots after them are still processed. A
+        /// null result from ResolveMultipleRoot processes nothing.
         /// </summary>
         private void MessageReceived(string message) {
-            string[] spo = TMMessage.ResolveMultipleRoot(message).ToArray();
+            string[] spo = TMMessage.ResolveMultipleRoot(message)?.ToArray();
             if (spo != null) {
                 foreach (string s in spo) {
                     TMMessage tmMessage = new TMMessage(s);
@@ -622,7 +620,7 @@ namespace Pelvotra.Manager.UI {
                     }
                     else
                     {
-                        return;
+                        continue;
                     }
                 }
             }
@@ -1017,6 +1015,11 @@ namespace Pelvotra.Manager.UI {
         private void DeviceDownloadSuccess() {
             ReceivePercentage = 0;
             DeviceStatus = Status.DeviceLogsSaved;
+            // GetLogs sends the first log command; each saved log lets the next queued one go.
+            if (_logQueue != null && _logQueue.Count > 0)
+            {
+                _sleepAction.BeginInvoke(0, SendLogQueue, null);
+            }
 
             return;
         }
@@ -1166,7 +1169,7 @@ namespace Pelvotra.Manager.UI {
 
         /// <summary>
         /// Reads the configuration file into a queue of lines, skipping blank lines and any line
-        /// that contains "//" anywhere, not only at the start. The reader is never closed.
+        /// that contains "//" anywhere, not only at the start. The reader is closed once read.
         /// </summary>
         public void LoadConfiguration(string filePath) {
             TextReader reader = new StreamReader(filePath);
@@ -1180,6 +1183,7 @@ namespace Pelvotra.Manager.UI {
                     _configQueue.Enqueue(line);
                 }
             }
+            reader.Close();
 
             
             // The timeout must exist before InvokeConfigurationCallback, because that method stops

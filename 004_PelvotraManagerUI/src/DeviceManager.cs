@@ -250,9 +250,11 @@ namespace Pelvotra.Manager.UI
                                     devLifetime.Device.IMEIArrived += AddToList;
                                     #region [Critical]
                                     // A repeated START on the same port replaces the earlier
-                                    // lifetime, so the port always maps to the newest gateway.
+                                    // lifetime, so the port always maps to the newest gateway. The
+                                    // earlier lifetime stops listening to its gateway.
                                     if (_connectedDevices.ContainsKey(port))
                                     {
+                                        _connectedDevices[port].DetachFromDevice();
                                         _connectedDevices.Remove(port);
                                     } 
                                     #endregion
@@ -638,6 +640,15 @@ namespace Pelvotra.Manager.UI
 
         #endregion
 
+        /// <summary>
+        /// Stops listening to the gateway, for a lifetime that a newer one replaces.
+        /// </summary>
+        public void DetachFromDevice()
+        {
+            _device.PropertyChanged -= _imeiArrived;
+            _device.AppendSessionLog -= sessionLogCallback;
+        }
+
         private void sendVersionCommand(object source, ElapsedEventArgs args)
         {
             string command = TMMessage.CreateMessage(_device.ClientUID, "host", "", DestinationLevel.Device, DeviceAction.SendCommand, "VERSION");
@@ -690,7 +701,8 @@ namespace Pelvotra.Manager.UI
             // IMEI is already non-empty.
             if (args.PropertyName.Equals("IMSI") && !string.IsNullOrEmpty(cg.IMEI) && IMEIArrived != null)
             {
-                IMEIArrived(this, null);
+                // The handlers take the gateway as sender.
+                IMEIArrived(cg, null);
                 // The handler is cleared after it fires, so a later IMSI change does not restore
                 // the session or add the device again.
                 IMEIArrived = null;

@@ -45,13 +45,6 @@ namespace Pelvotra.Manager.UI
             Dictionary<String, String> history = _device.DeviceType == Global.DeviceType.Pocket ? FileReloads.Instance.FileHistoryPocket : FileReloads.Instance.FileHistory;
             if (history.Count > 0)
             {
-                // The snapshot is copied before the path checks below edit the history, so the
-                // queued upload holds the choices as they stood when the dialog opened or were
-                // last browsed, not the typed text.
-                Dictionary<String, String> files = new Dictionary<string, string>(history);
-
-                FileReloads.Instance.AddPendingUpload(_device.IMEI, files);
-
                 // Despite its name, true means every non-empty path exists; any missing file or
                 // exception sets it false and keeps the dialog open.
                 bool fileNotExists = true;
@@ -151,12 +144,20 @@ namespace Pelvotra.Manager.UI
                             }
                             counter++;
                         }
+                        // Slots past the files typed are cleared.
+                        for (; counter <= 3; counter++)
+                        {
+                            FileReloads.Instance.RemoveFileHistory(".LF" + counter);
+                        }
                     }
                     else
                     {
-                        // Only the bare ".LF" key is removed here; numbered .LF1 to .LF3 entries
-                        // stay in the history when the box is empty.
+                        // The bare ".LF" key and the numbered .LF1 to .LF3 entries are removed.
                         FileReloads.Instance.RemoveFileHistory(".LF");
+                        for (int counter = 1; counter <= 3; counter++)
+                        {
+                            FileReloads.Instance.RemoveFileHistory(".LF" + counter);
+                        }
                     }
                 }
                 catch (Exception)
@@ -166,6 +167,12 @@ namespace Pelvotra.Manager.UI
 
                 if (fileNotExists)
                 {
+                    // The snapshot is copied once every path is valid and stored, so the queued
+                    // upload holds the files as confirmed.
+                    Dictionary<String, String> files = new Dictionary<string, string>(history);
+
+                    FileReloads.Instance.AddPendingUpload(_device.IMEI, files);
+
                     if (OKButtonClicked != null)
                     {
                         // The device, not the dialog, is passed as sender so listeners can tell
