@@ -90,7 +90,7 @@ namespace Pelvotra.Core
         public override event EventHandler DeviceNotBusy; //Event triggered when the device was previously busy but is now free to process other commands
         private event EventHandler _sendCommandWorkerDLLCallback;
         private bool _sendCommandWorkerResponseReceived;
-        private String _sendCommandWorkerReponse;
+        private String _sendCommandWorkerResponse;
         #endregion
 
         #region VB Event Definitions
@@ -148,7 +148,7 @@ namespace Pelvotra.Core
             _previousIMEI = "";
             _downloadSuffix = "";
             _sendCommandWorkerResponseReceived = false;
-            _sendCommandWorkerReponse = "";
+            _sendCommandWorkerResponse = "";
 
             _sleepAction = (time) =>
             {
@@ -281,14 +281,14 @@ namespace Pelvotra.Core
             {
                 if (callback != null)
                 {
-                    callback.Invoke(_sendCommandWorkerReponse);
+                    callback.Invoke(_sendCommandWorkerResponse);
                 }
             }
         }
 
         private void SendCommandWorkerDLLCallbackMethod(Object log, EventArgs args)
         {
-            _sendCommandWorkerReponse = (String)log;
+            _sendCommandWorkerResponse = (String)log;
             _sendCommandWorkerResponseReceived = true;
             _sendCommandWorkerDLLCallback -= new EventHandler(SendCommandWorkerDLLCallbackMethod);
         }
@@ -1256,8 +1256,8 @@ namespace Pelvotra.Core
             Match errorMatch = null;
             bool success = false;
 
-            var processltimeout = 90000;
-            var processTimeoutCounter = new TimeoutCounter(processltimeout, null);
+            var processTimeout = 90000;
+            var processTimeoutCounter = new TimeoutCounter(processTimeout, null);
 
             if (VerboseCallback != null)
             {
@@ -1528,13 +1528,13 @@ namespace Pelvotra.Core
             try
             {
                 string logfile = "";
-                String[] strarr;
+                String[] remainingLogs;
                 if (File.Exists(srcFile))
                 {
                     //read logfile top line only
                     logfile = File.ReadLines(srcFile).Take(1).First();
                     //read entire logfile and remove top line
-                    strarr = File.ReadLines(srcFile).Skip(1).ToArray();
+                    remainingLogs = File.ReadLines(srcFile).Skip(1).ToArray();
 
                     //break out of function when there are no more logs to download
                     if (logfile.Length == 0)
@@ -1545,7 +1545,7 @@ namespace Pelvotra.Core
                     //else delete the first log
                     else
                     {
-                        File.WriteAllLines(srcFile, strarr);
+                        File.WriteAllLines(srcFile, remainingLogs);
                     }
                     
                 }                
@@ -1625,10 +1625,10 @@ namespace Pelvotra.Core
             private Int32 _filetype;
             private String _destination;
 
-            public DownloadLogInfo(String d, Int32 f)
+            public DownloadLogInfo(String destination, Int32 fileType)
             {
-                _destination = d;
-                _filetype = f;
+                _destination = destination;
+                _filetype = fileType;
             }
 
             public Int32 Filetype

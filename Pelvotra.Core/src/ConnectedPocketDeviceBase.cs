@@ -1,4 +1,4 @@
-#region Dependancies
+#region Dependencies
 
 using System;
 using System.Diagnostics;
@@ -27,7 +27,7 @@ namespace Pelvotra.Core
     /// </summary>
     public abstract class ConnectedPocketDeviceBase : MarshalByRefObject, IPelvotraDevice, IDisposable
     {
-        #region Constansts,Delegates,Enums
+        #region Constants,Delegates,Enums
 
         /// <summary>
         /// Device verison regular expresion
@@ -641,8 +641,8 @@ namespace Pelvotra.Core
             // Each command runs on its own new thread, so PortDataArrivedEvent is raised on that
             // thread, not the WPF dispatcher. Replies to commands sent close together may arrive
             // in any order.
-            Thread proc = new Thread(() => this.SendCommandWorker(command, echoCommand, echoResponse));
-            proc.Start();
+            Thread thread = new Thread(() => this.SendCommandWorker(command, echoCommand, echoResponse));
+            thread.Start();
 
         }
 
@@ -698,7 +698,7 @@ namespace Pelvotra.Core
         }
         #endregion
 
-        #region IDisposable memember
+        #region IDisposable members
         /// <summary>
         /// Dispose while closing the connection
         /// </summary>

@@ -517,11 +517,11 @@ namespace Pelvotra.Manager.Pocket
         /// <summary>
         /// Method to perform if the action message is destined for the application level.
         /// </summary>
-        /// <param name="String"> Message to be parsed to get the action to be performed.</param>
-        private void DoApplicationAction(TMMessage message, int a)
+        /// <param name="message"> Message to be parsed to get the action to be performed.</param>
+        private void DoApplicationAction(TMMessage message, int actionValue)
         {
             // Parse message
-            ApplicationAction action = (ApplicationAction)a;
+            ApplicationAction action = (ApplicationAction)actionValue;
 
             switch (action)
             {
@@ -537,8 +537,8 @@ namespace Pelvotra.Manager.Pocket
                     this.Dispatcher.BeginInvoke(showCaller);
                     break;
                 case ApplicationAction.Hide:
-                    Action actionCaller1 = delegate() { this.Hide(); };
-                    this.Dispatcher.BeginInvoke(actionCaller1);
+                    Action hideCaller = delegate() { this.Hide(); };
+                    this.Dispatcher.BeginInvoke(hideCaller);
                     break;
                 case ApplicationAction.ResetClientObserver:
                     ResetClientObserver();
@@ -713,11 +713,11 @@ namespace Pelvotra.Manager.Pocket
         /// <summary>
         /// Method to perform if the action message is destined for the device level.
         /// </summary>
-        /// <param name="String"> Message to be parsed to get the action to be performed.</param>
-        private void DoDeviceAction(TMMessage message, int a)
+        /// <param name="message"> Message to be parsed to get the action to be performed.</param>
+        private void DoDeviceAction(TMMessage message, int actionValue)
         {
             // Parse message
-            DeviceAction action = (DeviceAction)a;
+            DeviceAction action = (DeviceAction)actionValue;
 
             String filename;
             String request;
@@ -845,14 +845,14 @@ namespace Pelvotra.Manager.Pocket
             String tempFilePath = Helper.GenerateTempFilePath(fileName, _device.SerialNumber);
 
             String destFileName = Path.GetFileName(destPath);
-            String tempFilePath1 = Helper.GenerateTempFilePath(destFileName, _device.SerialNumber);
+            String tempDestFilePath = Helper.GenerateTempFilePath(destFileName, _device.SerialNumber);
 
             // A pending download exists only when both temp files are present. The first line of
             // the destination file is the target location.
-            if (File.Exists(tempFilePath) && File.Exists(tempFilePath1))
+            if (File.Exists(tempFilePath) && File.Exists(tempDestFilePath))
             {
                 // prepare
-                String endFilePath = File.ReadLines(tempFilePath1).Take(1).First();
+                String endFilePath = File.ReadLines(tempDestFilePath).Take(1).First();
                 LockControls();
 
                 // hold the client to send the message to server on comming back to normal mode
@@ -1333,8 +1333,8 @@ namespace Pelvotra.Manager.Pocket
                         String detailinterfacestr = "";
                         // The device path string starts 4 bytes into the buffer, immediately after
                         // the cbSize field.
-                        IntPtr portins = new IntPtr(detailinterface.ToInt64() + 4);
-                        detailinterfacestr = Marshal.PtrToStringAuto(portins);
+                        IntPtr devicePathPointer = new IntPtr(detailinterface.ToInt64() + 4);
+                        detailinterfacestr = Marshal.PtrToStringAuto(devicePathPointer);
                         Marshal.FreeHGlobal(detailinterface);
 
                         // Only paths containing T23_REG_PATH (compared without regard to case) are
@@ -1406,8 +1406,8 @@ namespace Pelvotra.Manager.Pocket
                         String detailinterfacestr = "";
                         // The device path text begins 4 bytes past the start of the buffer, after
                         // cbSize.
-                        IntPtr portins = new IntPtr(detailinterface.ToInt64() + 4);
-                        detailinterfacestr = Marshal.PtrToStringAuto(portins);
+                        IntPtr devicePathPointer = new IntPtr(detailinterface.ToInt64() + 4);
+                        detailinterfacestr = Marshal.PtrToStringAuto(devicePathPointer);
                         Marshal.FreeHGlobal(detailinterface);
 
                         if (detailinterfacestr != null)
@@ -1550,9 +1550,9 @@ namespace Pelvotra.Manager.Pocket
         /// <returns>The COM port of the device.</returns>
         private string GetT23DeviceCOMPort(string devicePathName)
         {
-            string hildeReg = @"HKEY_LOCAL_MACHINE\";
+            string localMachineKey = @"HKEY_LOCAL_MACHINE\";
             string path = ConvertToRegistryPath(devicePathName);
-            string regPath = hildeReg + @"System\CurrentControlSet\Enum";
+            string regPath = localMachineKey + @"System\CurrentControlSet\Enum";
             regPath = regPath + path;
             string port = null;
 
@@ -1930,8 +1930,8 @@ namespace Pelvotra.Manager.Pocket
             if (deviceList.Count > 0)
             {
                 // Only the first matching device is used when more than one is attached.
-                String objs = deviceList.FirstOrDefault<String>();
-                String serialNumber = GetPocketSerialNumber(objs);
+                String devicePath = deviceList.FirstOrDefault<String>();
+                String serialNumber = GetPocketSerialNumber(devicePath);
                 InitDevice(serialNumber);
 
                 // As on arrival, controls stay locked while a pending download is in progress.

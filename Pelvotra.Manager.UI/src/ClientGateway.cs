@@ -73,7 +73,7 @@ namespace Pelvotra.Manager.UI {
         private Dictionary<string, string> _uploadCommands;
         private Queue<string> _logQueue, _configQueue;
         private int _ignoreCountConfigTimeout;
-        private bool _isCongurationCallbackInvoked = false;
+        private bool _isConfigurationCallbackInvoked = false;
         string[] _logCommands = new string[] { 
             "gpslog, download",
             "applog, download",
@@ -610,10 +610,10 @@ namespace Pelvotra.Manager.UI {
         /// null result from ResolveMultipleRoot processes nothing.
         /// </summary>
         private void MessageReceived(string message) {
-            string[] spo = TMMessage.ResolveMultipleRoot(message)?.ToArray();
-            if (spo != null) {
-                foreach (string s in spo) {
-                    TMMessage tmMessage = new TMMessage(s);
+            string[] messages = TMMessage.ResolveMultipleRoot(message)?.ToArray();
+            if (messages != null) {
+                foreach (string singleMessage in messages) {
+                    TMMessage tmMessage = new TMMessage(singleMessage);
                     if (tmMessage.GetHeaderValue("port").ToString().Equals(_portName)) {
                         int action = Convert.ToInt32(tmMessage.GetHeaderValue("action"));
                         doHostAction(tmMessage, action);
@@ -630,13 +630,13 @@ namespace Pelvotra.Manager.UI {
         /// This dispatches one host action from the client. Each case that reads "content" returns
         /// early when the content is empty, so no state changes for empty payloads.
         /// </summary>
-        private void doHostAction(TMMessage m, int a) {
-            HostAction action = (HostAction)a;
-            string content = m.GetContentValue("content");
+        private void doHostAction(TMMessage message, int actionValue) {
+            HostAction action = (HostAction)actionValue;
+            string content = message.GetContentValue("content");
             switch (action) {
                 case HostAction.ResponseReceived:
                     if (string.IsNullOrWhiteSpace(content)) return;
-                    String raw = m.GetContentValue("content");
+                    String raw = message.GetContentValue("content");
                     // Every DEVICE_RESPONSE is tested against the version pattern. Ordinary
                     // command replies usually fail to match and leave the identity properties as
                     // they were.
@@ -766,7 +766,7 @@ namespace Pelvotra.Manager.UI {
                     
                     break;
                 case HostAction.NewDeviceClientConnected:
-                    _clientUID = m.GetHeaderValue("sUID").ToString();
+                    _clientUID = message.GetHeaderValue("sUID").ToString();
                     IsConnected = true;
 
                     // This condition always leaves the flag false, so the statement has no effect.
@@ -774,7 +774,7 @@ namespace Pelvotra.Manager.UI {
                         IsBootLoaderMode = false;
                     break;
                 case HostAction.SendingCommand:
-                    raw = m.GetContentValue("content");
+                    raw = message.GetContentValue("content");
                     if (String.IsNullOrEmpty(raw))
                         return;
                     Response = Response + raw + ">" + Environment.NewLine;
@@ -793,7 +793,7 @@ namespace Pelvotra.Manager.UI {
                     UploadFileCallback();
                     break;
                 case HostAction.SetHostDeviceType:
-                    content = m.GetContentValue("content");
+                    content = message.GetContentValue("content");
                     int deviceType = 0;
                     if (String.IsNullOrEmpty(content))
                         return;
@@ -953,12 +953,12 @@ namespace Pelvotra.Manager.UI {
         }
 
         /// <summary>
-        /// The parameter is named IMSI, but this is called with the IMEI. Any string that parses as
-        /// a long passes, including a sign such as "+1".
+        /// This is called with the IMEI. Any string that parses as a long passes, including a sign
+        /// such as "+1".
         /// </summary>
-        private bool isValidNumeric(string IMSI) {
+        private bool isValidNumeric(string value) {
             long result;
-            return long.TryParse(IMSI, out result);
+            return long.TryParse(value, out result);
         }
 
         Timer _queryVersion = null;
@@ -1004,12 +1004,12 @@ namespace Pelvotra.Manager.UI {
             SendMessage(sendLogCommand, true, true);
         }
 
-        private void DeviceDownloadProgress(String c) {
-            ReceivePercentage = Convert.ToDouble(c);
+        private void DeviceDownloadProgress(String percentage) {
+            ReceivePercentage = Convert.ToDouble(percentage);
         }
 
-        private void DeviceUploadProgress(String c) {
-            SendPercentage = Convert.ToDouble(c);
+        private void DeviceUploadProgress(String percentage) {
+            SendPercentage = Convert.ToDouble(percentage);
         }
 
         private void DeviceDownloadSuccess() {
@@ -1041,10 +1041,10 @@ namespace Pelvotra.Manager.UI {
         /// </summary>
         private void UploadFileCallback()
         {
-            _sleepAction.BeginInvoke(2000, UploadFileCallback2, null);
+            _sleepAction.BeginInvoke(2000, SendUploadFileMessage, null);
         }
 
-        private void UploadFileCallback2(IAsyncResult result)
+        private void SendUploadFileMessage(IAsyncResult result)
         {
             if (!string.IsNullOrEmpty(_fileToUpload))
             {
@@ -1210,16 +1210,16 @@ namespace Pelvotra.Manager.UI {
             {
                 return retVal;
             }
-            string SOURCE_FILE_PATH = Helper.GetWritablePelvotraManagerFolder();
-            SOURCE_FILE_PATH += @"\" + "pocketlogs.dat";
+            string sourceFilePath = Helper.GetWritablePelvotraManagerFolder();
+            sourceFilePath += @"\" + "pocketlogs.dat";
 
-            string DST_FILE_PATH_TXT = Helper.GetWritablePelvotraManagerFolder();
-            DST_FILE_PATH_TXT += @"\" + "pocketlogsdest.dat";
+            string destFilePath = Helper.GetWritablePelvotraManagerFolder();
+            destFilePath += @"\" + "pocketlogsdest.dat";
 
-            string srcName = Path.GetFileName(SOURCE_FILE_PATH);
+            string srcName = Path.GetFileName(sourceFilePath);
             string srcFile = Helper.GenerateTempFilePath(srcName, PortName);
 
-            string dstName = Path.GetFileName(DST_FILE_PATH_TXT);
+            string dstName = Path.GetFileName(destFilePath);
             string dstFile = Helper.GenerateTempFilePath(dstName, PortName);
 
             if (File.Exists(srcFile) && File.Exists(dstFile))
@@ -1320,9 +1320,9 @@ namespace Pelvotra.Manager.UI {
         /// trigger this. The timer stops until the line has been sent.
         /// </summary>
         private void InvokeConfigurationCallback() {
-            if (!_isCongurationCallbackInvoked)
+            if (!_isConfigurationCallbackInvoked)
             {
-                _isCongurationCallbackInvoked = true;
+                _isConfigurationCallbackInvoked = true;
                 _timeout.Stop();
                 // _delayDurationCFCommand is set by a "tm_delay" line and keeps applying to every
                 // later line. It defaults to 0.
@@ -1338,7 +1338,7 @@ namespace Pelvotra.Manager.UI {
         private void ConfigurationCallback(IAsyncResult result) {
             try {
                 Thread.Sleep(200);
-                _isCongurationCallbackInvoked = false;
+                _isConfigurationCallbackInvoked = false;
                 if (_configQueue != null) {
                     if (_configQueue.Count > 0) {
                         string command = _configQueue.Dequeue();
@@ -1430,8 +1430,8 @@ namespace Pelvotra.Manager.UI {
 
         public void Show() {
             if (_communication != null) {
-                string multiMessageHandlerMessage = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.Application, ApplicationAction.Show, "");
-                _communication.Send(_portName, multiMessageHandlerMessage);
+                string showMessage = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.Application, ApplicationAction.Show, "");
+                _communication.Send(_portName, showMessage);
             }
         }
 

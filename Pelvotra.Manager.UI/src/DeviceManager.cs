@@ -193,11 +193,11 @@ namespace Pelvotra.Manager.UI
         }
 
         /*
-         * read m, create a TMMessage for each root and handle its action
+         * read the received text, create a TMMessage for each root and handle its action
          */
-        public void TCPMessageReceived(string m)
+        public void TCPMessageReceived(string received)
         {
-            List<string> messages = TMMessage.ResolveMultipleRoot(m);
+            List<string> messages = TMMessage.ResolveMultipleRoot(received);
 
             if (messages != null)
             {
@@ -270,7 +270,7 @@ namespace Pelvotra.Manager.UI
                                 try
                                 {
                                     // Any exception in ECHO handling is swallowed, so one bad echo
-                                    // does not stop the rest of the messages in m from being
+                                    // does not stop the rest of the received messages from being
                                     // processed.
                                     string content = tm.GetContentValue("content");
                                     if (!string.IsNullOrEmpty(content))
@@ -696,13 +696,13 @@ namespace Pelvotra.Manager.UI
 
         private void _imeiArrived(object sender, PropertyChangedEventArgs args)
         {
-            ClientGateway cg = (ClientGateway)sender;
+            ClientGateway gateway = (ClientGateway)sender;
             // The trigger is the IMSI property changing, not the IMEI property, and only when the
             // IMEI is already non-empty.
-            if (args.PropertyName.Equals("IMSI") && !string.IsNullOrEmpty(cg.IMEI) && IMEIArrived != null)
+            if (args.PropertyName.Equals("IMSI") && !string.IsNullOrEmpty(gateway.IMEI) && IMEIArrived != null)
             {
                 // The handlers take the gateway as sender.
-                IMEIArrived(cg, null);
+                IMEIArrived(gateway, null);
                 // The handler is cleared after it fires, so a later IMSI change does not restore
                 // the session or add the device again.
                 IMEIArrived = null;

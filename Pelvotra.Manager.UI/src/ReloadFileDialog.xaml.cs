@@ -25,7 +25,7 @@ namespace Pelvotra.Manager.UI
             get { return _device; }
         }
 
-        private bool _okCLicked;
+        private bool _okClicked;
 
         private OpenFileDialog _ofdOpenFile;
 
@@ -35,7 +35,7 @@ namespace Pelvotra.Manager.UI
             _device = device;
 
             _ofdOpenFile = new OpenFileDialog();
-            _okCLicked = false;
+            _okClicked = false;
         }
 
         private void btnOK_Click(object sender, RoutedEventArgs e)
@@ -45,13 +45,13 @@ namespace Pelvotra.Manager.UI
             Dictionary<String, String> history = _device.DeviceType == Global.DeviceType.Pocket ? FileReloads.Instance.FileHistoryPocket : FileReloads.Instance.FileHistory;
             if (history.Count > 0)
             {
-                // Despite its name, true means every non-empty path exists; any missing file or
+                // True means every non-empty path exists; any missing file or
                 // exception sets it false and keeps the dialog open.
-                bool fileNotExists = true;
+                bool allFilesExist = true;
 
                 // Set before validation so that closing after an invalid path still counts as
                 // confirmed and Window_Closed raises no cancel event.
-                _okCLicked = true;
+                _okClicked = true;
 
                 try
                 {
@@ -59,7 +59,7 @@ namespace Pelvotra.Manager.UI
                     {
                         if (!File.Exists(txtFirmware.Text))
                         {
-                            fileNotExists = false;
+                            allFilesExist = false;
                         }
                         else
                         {
@@ -90,7 +90,7 @@ namespace Pelvotra.Manager.UI
                     {
                         if (!File.Exists(txtLandmarks.Text))
                         {
-                            fileNotExists = false;
+                            allFilesExist = false;
                         }
                         else
                         {
@@ -109,7 +109,7 @@ namespace Pelvotra.Manager.UI
                     {
                         if (!File.Exists(txtConfiguration.Text))
                         {
-                            fileNotExists = false;
+                            allFilesExist = false;
                         }
                         else
                         {
@@ -129,18 +129,18 @@ namespace Pelvotra.Manager.UI
                         string[] languageFiles = txtLanguage.Text.Split('|');
                         int counter = 1;
 
-                        foreach (string dir in languageFiles)
+                        foreach (string languageFile in languageFiles)
                         {
                             if (counter > 3) break;
                             // A missing language file is flagged but still advances the counter,
                             // so later files keep their slot numbers.
-                            if (!File.Exists(dir))
+                            if (!File.Exists(languageFile))
                             {
-                                fileNotExists = false;
+                                allFilesExist = false;
                             }
                             else
                             {
-                                FileReloads.Instance.AddFileHistory(".LF" + counter, dir);
+                                FileReloads.Instance.AddFileHistory(".LF" + counter, languageFile);
                             }
                             counter++;
                         }
@@ -162,10 +162,10 @@ namespace Pelvotra.Manager.UI
                 }
                 catch (Exception)
                 {
-                    fileNotExists = false;
+                    allFilesExist = false;
                 }
 
-                if (fileNotExists)
+                if (allFilesExist)
                 {
                     // The snapshot is copied once every path is valid and stored, so the queued
                     // upload holds the files as confirmed.
@@ -213,16 +213,16 @@ namespace Pelvotra.Manager.UI
             txtLandmarks.Text = "";
             txtLanguage.Text = "";
             txtConfiguration.Text = "";
-            Dictionary<String, String> luke;
+            Dictionary<String, String> fileHistory;
             if (_device.DeviceType == Global.DeviceType.Pocket)
             {
-                luke = FileReloads.Instance.FileHistoryPocket;
+                fileHistory = FileReloads.Instance.FileHistoryPocket;
             }
             else
             {
-                luke = FileReloads.Instance.FileHistory;
+                fileHistory = FileReloads.Instance.FileHistory;
             }
-            foreach (KeyValuePair<string, string> history in luke)
+            foreach (KeyValuePair<string, string> history in fileHistory)
             {
                 switch (history.Key)
                 {
@@ -283,7 +283,7 @@ namespace Pelvotra.Manager.UI
         /// </summary>
         private void Window_Closed(object sender, EventArgs e)
         {
-            if (!_okCLicked)
+            if (!_okClicked)
             {
                 if (CancelButtonClicked != null)
                 {

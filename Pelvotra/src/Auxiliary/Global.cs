@@ -159,15 +159,15 @@ namespace Pelvotra.Auxiliary
         /// <summary>
         /// Gets the string name of the given device type 
         /// </summary>
-        /// <param name="d">Type of device, check <see cref="DeviceType"/> for available types</param>
+        /// <param name="deviceType">Type of device, check <see cref="DeviceType"/> for available types</param>
         /// <returns>String name of device</returns>
-        public static string GetDeviceTypeStringName(DeviceType d)
+        public static string GetDeviceTypeStringName(DeviceType deviceType)
         {
             // DeviceType counts from 0 (T23 = 0, Pocket = 2), but FWTargetDevice counts from 1
             // (REGULART23 = 1, POCKET = 3). Casting one to the other gives the wrong device. The
             // texts returned here repeat the DeviceTypeName constants as literals, so a change to
             // either must be made in both places.
-            switch (d)
+            switch (deviceType)
             {
                 case DeviceType.T23:
                     return "T23";

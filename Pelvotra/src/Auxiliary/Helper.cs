@@ -93,15 +93,15 @@ namespace Pelvotra.Auxiliary
                     fsCreate.Close();
                 }
                 FileStream fs = new FileStream(path, FileMode.Append, FileAccess.Write);
-                StreamWriter m_WriteTxt = new StreamWriter(fs);
-                m_WriteTxt.Write("----------------------------------------------------------------------------" + Environment.NewLine);
-                m_WriteTxt.Write(String.Format("Date/Time:   {0:G}{1}", DateTime.Now, Environment.NewLine));
-                m_WriteTxt.Write(String.Format("System Info: {0} {1}{2}", System.Environment.OSVersion.Platform, System.Environment.OSVersion, Environment.NewLine));
-                m_WriteTxt.Write(String.Format("Message:     {0}{1}{1}", e.Message, Environment.NewLine));
-                m_WriteTxt.Write(String.Format("Location In Code: {0}", Environment.NewLine));
-                m_WriteTxt.Write(regMeth.Replace(e.StackTrace, " "));
-                m_WriteTxt.Write(Environment.NewLine + "----------------------------------------------------------------------------");
-                m_WriteTxt.Close();
+                StreamWriter logWriter = new StreamWriter(fs);
+                logWriter.Write("----------------------------------------------------------------------------" + Environment.NewLine);
+                logWriter.Write(String.Format("Date/Time:   {0:G}{1}", DateTime.Now, Environment.NewLine));
+                logWriter.Write(String.Format("System Info: {0} {1}{2}", System.Environment.OSVersion.Platform, System.Environment.OSVersion, Environment.NewLine));
+                logWriter.Write(String.Format("Message:     {0}{1}{1}", e.Message, Environment.NewLine));
+                logWriter.Write(String.Format("Location In Code: {0}", Environment.NewLine));
+                logWriter.Write(regMeth.Replace(e.StackTrace, " "));
+                logWriter.Write(Environment.NewLine + "----------------------------------------------------------------------------");
+                logWriter.Close();
                 fs.Close();
                 // Inner exceptions are written as separate entries after the outer one, going down
                 // the whole chain.
@@ -352,7 +352,7 @@ namespace Pelvotra.Auxiliary
             // A file without a valid tail is copied whole instead.
             if (FWInfo.IsValidTail(tail))
             {
-                byte[] byteWithousTail;
+                byte[] bytesWithoutTail;
 
                 using (var fsSource = new FileStream(srcFile,
                     FileMode.Open, FileAccess.Read))
@@ -360,7 +360,7 @@ namespace Pelvotra.Auxiliary
                     // The buffer length is the file length minus 14. Example: a 10000-byte file
                     // gives 9986, read as two 4096-byte chunks up to 8192, then 1794 more.
                     int bufLength = (int)fsSource.Length - FWInfo.Constants.LENGTH_FW_TAIL;
-                    byteWithousTail = new byte[bufLength];
+                    bytesWithoutTail = new byte[bufLength];
                     int bytesRead = 0;
                     int offset = 0;
                     long fileLength = fsSource.Length;
@@ -368,7 +368,7 @@ namespace Pelvotra.Auxiliary
                     /* Normal looping as long as we can read a full buffer */
                     while ((offset + bytesWantToRead) < bufLength)
                     {
-                        bytesRead = fsSource.Read(byteWithousTail,
+                        bytesRead = fsSource.Read(bytesWithoutTail,
                                 offset, bytesWantToRead);
                         offset += bytesRead;
                         if (bytesRead == 0)
@@ -378,13 +378,13 @@ namespace Pelvotra.Auxiliary
                     if (offset < bufLength)
                     {
                         bytesWantToRead = bufLength - offset;
-                        bytesRead = fsSource.Read(byteWithousTail,
+                        bytesRead = fsSource.Read(bytesWithoutTail,
                                 offset, bytesWantToRead);
                         offset += bytesRead;
                     }
                    // The last 14 bytes are never read, so the written file is the source without
                    // its tail.
-                   File.WriteAllBytes(newFile, byteWithousTail);
+                   File.WriteAllBytes(newFile, bytesWithoutTail);
                 }
             }
             else

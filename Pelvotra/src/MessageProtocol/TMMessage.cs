@@ -225,7 +225,7 @@ namespace Pelvotra.MessageProtocol
             string originalMsg = messages + "\n\r\n\r";
 
 
-            int index1 = 0, index2 = 0;
+            int beginIndex = 0, endIndex = 0;
             
             string oneMessage;
             List<string> msgList = new List<string>();
@@ -247,36 +247,36 @@ namespace Pelvotra.MessageProtocol
                 oneMessage = "";
                 // The search resumes past the previous start tag; the end tag is always taken as
                 // the first one after this start, so nested roots are not supported.
-                index1 = messages.IndexOf(BEGINROOT, index1);
+                beginIndex = messages.IndexOf(BEGINROOT, beginIndex);
 
-                if (index1 >= 0)
-                    index2 = messages.IndexOf(ENDROOT, index1);
+                if (beginIndex >= 0)
+                    endIndex = messages.IndexOf(ENDROOT, beginIndex);
 
-                if (index1 >= 0 && index2 >= 0)
+                if (beginIndex >= 0 && endIndex >= 0)
                 {
-                    // If the end tag comes before the start tag, nothing moves index1 forward and
+                    // If the end tag comes before the start tag, nothing moves beginIndex forward and
                     // the next pass finds the same positions again.
-                    if (index1 < index2)
+                    if (beginIndex < endIndex)
                     {
-                        oneMessage = messages.Substring(index1, index2 - index1 + ENDROOT.Length);
+                        oneMessage = messages.Substring(beginIndex, endIndex - beginIndex + ENDROOT.Length);
                         msgList.Add(oneMessage);
-                        index1 = index1 + BEGINROOT.Length;
-                        index2 = index2 + ENDROOT.Length;
+                        beginIndex = beginIndex + BEGINROOT.Length;
+                        endIndex = endIndex + ENDROOT.Length;
                     }
                 }
                 else
                 {
-                    if (index1 < 0)
+                    if (beginIndex < 0)
                     {
                         break;
                     }
 
                     // A start tag with no closing tag is a partial message; it is cut out but not
                     // returned, so the caller loses that tail.
-                    string message = messages.Substring(index1, messages.Length - index1);
+                    string message = messages.Substring(beginIndex, messages.Length - beginIndex);
                     break;
                 }
-            } while (index1 >= 0 && index2 >= 0);
+            } while (beginIndex >= 0 && endIndex >= 0);
 
 
             if (msgList.Count > 0)
