@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Runtime.Remoting.Messaging;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -558,8 +557,7 @@ namespace Pelvotra.Core
             // The link is closed again on the worker thread before the landmark flasher starts.
             this.Close();
 
-            AsyncResult asyncResult = (AsyncResult)result;
-            String ldbFilePath = (String)asyncResult.AsyncState;
+            String ldbFilePath = (String)result.AsyncState;
 
             _sleepAction.BeginInvoke(1000, new AsyncCallback(UploadLDBCallbackNoRetry), ldbFilePath);
         }
@@ -668,8 +666,7 @@ namespace Pelvotra.Core
         {
             this.Close();
 
-            AsyncResult asyncResult = (AsyncResult)result;
-            String filePath = (String)asyncResult.AsyncState;
+            String filePath = (String)result.AsyncState;
             Regex readyRegex = new Regex("Ready,");
             Match readyMatch = null;
 
@@ -809,8 +806,7 @@ namespace Pelvotra.Core
 
         private void DeleteLDBTempFileCallback(IAsyncResult result)
         {
-            AsyncResult asyncResult = (AsyncResult)result;
-            String filePath = (String)asyncResult.AsyncState; //this is the temp .ldb file path
+            String filePath = (String)result.AsyncState; //this is the temp .ldb file path
             String dirPath = Path.GetDirectoryName(filePath);
 
             try
@@ -955,10 +951,9 @@ namespace Pelvotra.Core
         {
             if (proc != null)
             {
-                Process p = proc;
                 try
                 {
-                    p.Kill();
+                    proc.Kill();
                 }
                 catch (InvalidOperationException)
                 {
@@ -970,8 +965,7 @@ namespace Pelvotra.Core
         {
             try
             {
-                AsyncResult asyncResult = (AsyncResult)result;
-                String filePath = (String)asyncResult.AsyncState;
+                String filePath = (String)result.AsyncState;
                 Regex readyRegex = new Regex("Ready,");
                 Match readyMatch = null;
 
@@ -1225,8 +1219,7 @@ namespace Pelvotra.Core
 
         public void GetLogAsync(IAsyncResult result)
         {
-            AsyncResult asyncResult = (AsyncResult)result;
-            DownloadLogInfo info = (DownloadLogInfo)asyncResult.AsyncState;
+            DownloadLogInfo info = (DownloadLogInfo)result.AsyncState;
 
             this.GetLog(info);
         }

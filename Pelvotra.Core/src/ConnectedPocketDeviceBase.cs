@@ -618,10 +618,9 @@ namespace Pelvotra.Core
         {
             if (proc != null)
             {
-                Process tmp = proc;
                 try
                 {
-                    tmp.Kill();
+                    proc.Kill();
                 }
                 catch (InvalidOperationException ex)
                 {

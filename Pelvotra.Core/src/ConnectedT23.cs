@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Ports;
-using System.Runtime.Remoting.Messaging;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -799,16 +798,14 @@ namespace Pelvotra.Core
 
         void DeleteTempLanguageCallback(IAsyncResult result)
         {
-            var asyncResult = (AsyncResult)result;
-            var eventArgs = new LanguageFileUploadedEventArgs { Path = (string)asyncResult.AsyncState };
+            var eventArgs = new LanguageFileUploadedEventArgs { Path = (string)result.AsyncState };
             if (LanguageFileUploaded != null)
                 LanguageFileUploaded(this, eventArgs);
         }
 
         void DeleteTempFWCallback(IAsyncResult result)
         {
-            var asyncResult = (AsyncResult)result;
-            var eventArgs = new LanguageFileUploadedEventArgs { Path = (string)asyncResult.AsyncState };
+            var eventArgs = new LanguageFileUploadedEventArgs { Path = (string)result.AsyncState };
             if (FWFileUploaded != null)
                 FWFileUploaded(this, eventArgs);
         }

@@ -1075,7 +1075,7 @@ namespace Pelvotra.Manager.Pocket
                 // Save sampling result
                 if (deviceUploadSpeed > 0)
                 {
-                    Pelvotra.Manager.Pocket.Properties.Settings.Default["DeviceUploadSpeed"] = (double)deviceUploadSpeed;
+                    Pelvotra.Manager.Pocket.Properties.Settings.Default["DeviceUploadSpeed"] = deviceUploadSpeed;
                     _deviceUploadSpeed = deviceUploadSpeed;
                     // The sampled speed is saved to settings so that it survives restarts, and it
                     // is also kept in the field for the next upload.
@@ -1318,7 +1318,7 @@ namespace Pelvotra.Manager.Pocket
                     bResult = SetupDiGetDeviceInterfaceDetail(deviceInfoSet, ref spdid,
                         IntPtr.Zero, 0, ref requiredsize, IntPtr.Zero);
 
-                    IntPtr detailinterface = Marshal.AllocHGlobal((int)requiredsize);
+                    IntPtr detailinterface = Marshal.AllocHGlobal(requiredsize);
 
                     // cbSize here is the fixed header size of the detail structure, not the full
                     // buffer length. On 32-bit this is 4 plus the size of one character; on 64-bit
@@ -1392,7 +1392,7 @@ namespace Pelvotra.Manager.Pocket
                     bResult = SetupDiGetDeviceInterfaceDetail(deviceInfoSet, ref spdid,
                         IntPtr.Zero, 0, ref requiredsize, IntPtr.Zero);
 
-                    IntPtr detailinterface = Marshal.AllocHGlobal((int)requiredsize);
+                    IntPtr detailinterface = Marshal.AllocHGlobal(requiredsize);
 
                     // cbSize is set to the fixed header size of the detail structure: 4 plus the
                     // size of one character on 32-bit, and 8 on 64-bit.

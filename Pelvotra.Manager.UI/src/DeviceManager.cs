@@ -339,8 +339,7 @@ namespace Pelvotra.Manager.UI
         /// </summary>
         private void InvokeAddToDetectedList(IAsyncResult result)
         {
-            System.Runtime.Remoting.Messaging.AsyncResult asyncResult = (System.Runtime.Remoting.Messaging.AsyncResult)result;
-            ClientGateway device = (ClientGateway)asyncResult.AsyncState;
+            ClientGateway device = (ClientGateway)result.AsyncState;
 
             //get the delegate
             _detectedListBox.Dispatcher.BeginInvoke(new Action<ClientGateway>(_detectedCollectionAdd), device);

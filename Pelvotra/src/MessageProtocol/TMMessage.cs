@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using System.Runtime.Remoting.Messaging;
 using Pelvotra.Auxiliary;
 using System.Collections.Generic;
 
@@ -204,13 +203,11 @@ namespace Pelvotra.MessageProtocol
 
         private static void DumpMalformExpression(IAsyncResult result)
         {
-            AsyncResult res = (AsyncResult)result;
             FileInfo file = new FileInfo("D:\\PelvotraXMessagesLogged\\" + Guid.NewGuid() + ".txt", (string)result.AsyncState);
             Helper.AppendToFile(file);
         }
         private static void DumpMultiMessages(IAsyncResult result)
         {
-            AsyncResult res = (AsyncResult)result;
             FileInfo file = (FileInfo)result.AsyncState;
             Helper.AppendToFile(file);
         }
