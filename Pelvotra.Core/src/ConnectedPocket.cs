@@ -1124,35 +1124,35 @@ namespace Pelvotra.Core
             String userconf = "userconf.usr";
             String smsbuffer = "smsbuffer.sms";
 
-            if (fileType == 41)
+            if (fileType == (int)LogType.EVENTLOG)
             {
                 return "--rev0=\"" + System.IO.Path.Combine(folder, e) + "\"";
             }
-            else if (fileType == 42)
+            else if (fileType == (int)LogType.EVENTLOG1)
             {
                 return "--rev1=\"" + System.IO.Path.Combine(folder, e1) + "\"";
             }
-            else if (fileType == 151)
+            else if (fileType == (int)LogType.FIXLOG0)
             {
                 return "--rfl0=\"" + System.IO.Path.Combine(folder, fix0) + "\"";
             }
-            else if (fileType == 152)
+            else if (fileType == (int)LogType.FIXLOG1)
             {
                 return "--rfl1=\"" + System.IO.Path.Combine(folder, fix1) + "\"";
             }
-            else if (fileType == 50)
+            else if (fileType == (int)LogType.BLACKBOXLOG)
             {
                 return "--rbb=\"" + System.IO.Path.Combine(folder, bb) + "\"";
             }
-            else if (fileType == 160)
+            else if (fileType == (int)LogType.TRACELOG)
             {
                 return "-r=\"" + System.IO.Path.Combine(folder, tracelog) + "\" -a=70400000-70440000";
             }
-            else if (fileType == 62)
+            else if (fileType == (int)LogType.USERCONF)
             {
                 return "--read=\"" + System.IO.Path.Combine(folder, userconf) + "\" --addr=70500000-70510000";
             }
-            else if (fileType == 2021)
+            else if (fileType == (int)LogType.SMSBUFFER)
             {
                 return "--read=\"" + System.IO.Path.Combine(folder, smsbuffer) + "\" --addr=70150000-70180000";
             }
@@ -1174,35 +1174,35 @@ namespace Pelvotra.Core
             String userconf = "userconf.usr";
             String smsbuffer = "smsbuffer.sms";
 
-            if (fileType == 41)
+            if (fileType == (int)LogType.EVENTLOG)
             {
                 return e;
             }
-            else if (fileType == 42)
+            else if (fileType == (int)LogType.EVENTLOG1)
             {
                 return e1;
             }
-            else if (fileType == 151)
+            else if (fileType == (int)LogType.FIXLOG0)
             {
                 return fix0;
             }
-            else if (fileType == 152)
+            else if (fileType == (int)LogType.FIXLOG1)
             {
                 return fix1;
             }
-            else if (fileType == 50)
+            else if (fileType == (int)LogType.BLACKBOXLOG)
             {
                 return bb;
             }
-            else if (fileType == 160)
+            else if (fileType == (int)LogType.TRACELOG)
             {
                 return tracelog;
             }
-            else if (fileType == 62)
+            else if (fileType == (int)LogType.USERCONF)
             {
                 return userconf;
             }
-            else if (fileType == 2021)
+            else if (fileType == (int)LogType.SMSBUFFER)
             {
                 return smsbuffer;
             }

@@ -236,7 +236,7 @@ namespace Pelvotra.Core
                                  {".LF", "language, upload"}
                               };
 
-            for (int i = 1; i <= 3; i++)
+            for (int i = 1; i <= Global.MAX_LANGUAGE_FILE; i++)
             {
                 _uploadCommands.Add(".LF" + i, "language, upload");
             }

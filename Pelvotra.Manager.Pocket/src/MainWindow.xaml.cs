@@ -1798,7 +1798,7 @@ namespace Pelvotra.Manager.Pocket
 
                     // 41 is the log identifier passed for the event log. Two removals are ignored
                     // during the download.
-                    dev.GetLog(_fbd.SelectedPath, 41);
+                    dev.GetLog(_fbd.SelectedPath, (int)LogType.EVENTLOG);
                 }
             }
         }
@@ -1814,7 +1814,7 @@ namespace Pelvotra.Manager.Pocket
                 {
                     _ignoreDeviceDisconnectCount = 2;
 
-                    dev.GetLog(_fbd.SelectedPath, 42);
+                    dev.GetLog(_fbd.SelectedPath, (int)LogType.EVENTLOG1);
                 }
             }
         }
@@ -1831,7 +1831,7 @@ namespace Pelvotra.Manager.Pocket
                     // For fewer disconnects. We need to examine why do we get so many from logging                
                     _ignoreDeviceDisconnectCount = 2;
 
-                    dev.GetLog(_fbd.SelectedPath, 151);
+                    dev.GetLog(_fbd.SelectedPath, (int)LogType.FIXLOG0);
                 }
             }
         }
@@ -1848,7 +1848,7 @@ namespace Pelvotra.Manager.Pocket
                     // For fewer disconnects. We need to examine why do we get so many from logging                
                     _ignoreDeviceDisconnectCount = 2;
 
-                    dev.GetLog(_fbd.SelectedPath, 152);
+                    dev.GetLog(_fbd.SelectedPath, (int)LogType.FIXLOG1);
                 }
             }
         }      
@@ -1865,7 +1865,7 @@ namespace Pelvotra.Manager.Pocket
                     // For fewer disconnects. We need to examine why do we get so many from logging                
                     _ignoreDeviceDisconnectCount = 2;
 
-                    dev.GetLog(_fbd.SelectedPath, 50);
+                    dev.GetLog(_fbd.SelectedPath, (int)LogType.BLACKBOXLOG);
                 }
             }
         }
@@ -1882,7 +1882,7 @@ namespace Pelvotra.Manager.Pocket
                     // For fewer disconnects. We need to examine why do we get so many from logging                
                     _ignoreDeviceDisconnectCount = 2;
 
-                    dev.GetLog(_fbd.SelectedPath, 160);
+                    dev.GetLog(_fbd.SelectedPath, (int)LogType.TRACELOG);
                 }
             }
         }
@@ -1899,7 +1899,7 @@ namespace Pelvotra.Manager.Pocket
                     // For fewer disconnects. We need to examine why do we get so many from logging                
                     _ignoreDeviceDisconnectCount = 2;
 
-                    dev.GetLog(_fbd.SelectedPath, 62);
+                    dev.GetLog(_fbd.SelectedPath, (int)LogType.USERCONF);
                 }
             }
         }
@@ -1916,7 +1916,7 @@ namespace Pelvotra.Manager.Pocket
                     // For fewer disconnects. We need to examine why do we get so many from logging                
                     _ignoreDeviceDisconnectCount = 2;
 
-                    dev.GetLog(_fbd.SelectedPath, 2021);
+                    dev.GetLog(_fbd.SelectedPath, (int)LogType.SMSBUFFER);
                 }
             }
         }

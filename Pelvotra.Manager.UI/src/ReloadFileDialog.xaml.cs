@@ -131,7 +131,7 @@ namespace Pelvotra.Manager.UI
 
                         foreach (string languageFile in languageFiles)
                         {
-                            if (counter > 3) break;
+                            if (counter > Global.MAX_LANGUAGE_FILE) break;
                             // A missing language file is flagged but still advances the counter,
                             // so later files keep their slot numbers.
                             if (!File.Exists(languageFile))
@@ -145,7 +145,7 @@ namespace Pelvotra.Manager.UI
                             counter++;
                         }
                         // Slots past the files typed are cleared.
-                        for (; counter <= 3; counter++)
+                        for (; counter <= Global.MAX_LANGUAGE_FILE; counter++)
                         {
                             FileReloads.Instance.RemoveFileHistory(".LF" + counter);
                         }
@@ -154,7 +154,7 @@ namespace Pelvotra.Manager.UI
                     {
                         // The bare ".LF" key and the numbered .LF1 to .LF3 entries are removed.
                         FileReloads.Instance.RemoveFileHistory(".LF");
-                        for (int counter = 1; counter <= 3; counter++)
+                        for (int counter = 1; counter <= Global.MAX_LANGUAGE_FILE; counter++)
                         {
                             FileReloads.Instance.RemoveFileHistory(".LF" + counter);
                         }
@@ -259,7 +259,7 @@ namespace Pelvotra.Manager.UI
                 btnClearLanguage.IsEnabled = true;
                 // Rebuilds the '|'-joined list from .LF1 to .LF3 in slot order, skipping missing
                 // slots, after any bare ".LF" value already placed in the box.
-                for (int counter = 1; counter <= 3; counter++)
+                for (int counter = 1; counter <= Global.MAX_LANGUAGE_FILE; counter++)
                 {
                     string res = "";
                     string key = ".LF" + counter;
@@ -358,13 +358,13 @@ namespace Pelvotra.Manager.UI
             {
                 // Old slots are cleared first so picking fewer files than before leaves no stale
                 // .LF entries; the bare ".LF" key is left alone.
-                for (int i = 1; i <= 3; i++)
+                for (int i = 1; i <= Global.MAX_LANGUAGE_FILE; i++)
                     FileReloads.Instance.RemoveFileHistory(".LF" + i);
                 
                 foreach (string item in _ofdOpenFile.FileNames)
                 {
                     // At most three files are kept; extra selections beyond the third are ignored.
-                    if (counter > 3)
+                    if (counter > Global.MAX_LANGUAGE_FILE)
                         break;
                     
                     if (allFiles.Length > 0)
@@ -423,7 +423,7 @@ namespace Pelvotra.Manager.UI
         {
             txtLanguage.Text = "";
             FileReloads.Instance.RemoveFileHistory(".LF");
-            for (int i = 1; i <= 3; i++)
+            for (int i = 1; i <= Global.MAX_LANGUAGE_FILE; i++)
                 FileReloads.Instance.RemoveFileHistory(".LF" + i);
         }
 
