@@ -680,7 +680,7 @@ namespace Pelvotra.Manager.Pocket
                     Abort();
                 }
 
-                // The counter goes up on every ping and is set back to zero by AliveACK. Four
+                // The counter goes up on every ping and is set back to zero by ResetClientObserver. Four
                 // pings without a reply, roughly 8 s, abort the process.
                 _aliveCounter++;
                 Thread.Sleep(MAX_WAIT_HOST_ALIVE_QUERY);

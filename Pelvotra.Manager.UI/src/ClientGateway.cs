@@ -590,7 +590,7 @@ namespace Pelvotra.Manager.UI {
 
         /// <summary>
         /// _echoResponse is cleared so that the version reply is not printed. The next
-        /// DEVICE_RESPONSE then sets it back to true.
+        /// ResponseReceived then sets it back to true.
         /// </summary>
         public void SendQueryVersionCommand() {
             string response = TMMessage.CreateMessage(_clientUID, "host", "", DestinationLevel.Device, DeviceAction.SendCommand, "version");
@@ -637,7 +637,7 @@ namespace Pelvotra.Manager.UI {
                 case HostAction.ResponseReceived:
                     if (string.IsNullOrWhiteSpace(content)) return;
                     String raw = message.GetContentValue("content");
-                    // Every DEVICE_RESPONSE is tested against the version pattern. Ordinary
+                    // Every ResponseReceived is tested against the version pattern. Ordinary
                     // command replies usually fail to match and leave the identity properties as
                     // they were.
                     _versionMatch = _versionRegex.Match(raw.Replace(Environment.NewLine, ""));
@@ -1025,7 +1025,7 @@ namespace Pelvotra.Manager.UI {
         }
 
         /// <summary>
-        /// Clearing _fileToUpload stops a later DEVICE_INVOKE_UPLOAD_FILE from sending the same
+        /// Clearing _fileToUpload stops a later DeviceReadyForUpload from sending the same
         /// file again.
         /// </summary>
         private void DeviceUploadSuccess() {
@@ -1037,7 +1037,7 @@ namespace Pelvotra.Manager.UI {
 
         /// <summary>
         /// This waits 2 s on a thread-pool thread through delegate BeginInvoke, then sends the file
-        /// path in UPLOAD_FILES. EndInvoke is never called.
+        /// path in UploadFile. EndInvoke is never called.
         /// </summary>
         private void UploadFileCallback()
         {
@@ -1281,7 +1281,7 @@ namespace Pelvotra.Manager.UI {
         /// <summary>
         /// During a configuration upload, the first three timeouts are treated as missing
         /// acknowledgements, and the next line is sent each time. The fourth timeout aborts the
-        /// queue and reports UPLOAD_TIMEOUT.
+        /// queue and reports UploadTimedout.
         /// </summary>
         private void TimeoutUploadCallback(object source, ElapsedEventArgs e) {
             if ((_configQueue != null && _ignoreCountConfigTimeout >= MAX_IGNORE_CONFIG_TIMEOUT) || _configQueue == null)
@@ -1333,7 +1333,7 @@ namespace Pelvotra.Manager.UI {
         /// <summary>
         /// Sends the next configuration line after a 200 ms pause. Lines handled locally, "tm_echo"
         /// and "tm_delay", move straight on to the next line without waiting for the device. An
-        /// empty queue marks UPLOAD_COMPLETE.
+        /// empty queue marks ConfigurationLoaded.
         /// </summary>
         private void ConfigurationCallback(IAsyncResult result) {
             try {

@@ -212,7 +212,7 @@ namespace Pelvotra.Manager.UI
 
                     switch (action)
                     {
-                        #region START
+                        #region NewDeviceClientConnected
                         case HostAction.NewDeviceClientConnected:
                             {
                                 string cUID = tm.GetHeaderValue("sUID").ToString();
@@ -249,7 +249,7 @@ namespace Pelvotra.Manager.UI
                                     devLifetime.Device.IMEIArrived += RestoreDeviceSession;
                                     devLifetime.Device.IMEIArrived += AddToList;
                                     #region [Critical]
-                                    // A repeated START on the same port replaces the earlier
+                                    // A repeated NewDeviceClientConnected on the same port replaces the earlier
                                     // lifetime, so the port always maps to the newest gateway. The
                                     // earlier lifetime stops listening to its gateway.
                                     if (_connectedDevices.ContainsKey(port))
@@ -263,13 +263,13 @@ namespace Pelvotra.Manager.UI
 
                             }
                             break;
-                        #endregion START;
+                        #endregion NewDeviceClientConnected
 
                         case HostAction.ClientActivated:
                             {
                                 try
                                 {
-                                    // Any exception in ECHO handling is swallowed, so one bad echo
+                                    // Any exception in ClientActivated handling is swallowed, so one bad echo
                                     // does not stop the rest of the received messages from being
                                     // processed.
                                     string content = tm.GetContentValue("content");
@@ -278,7 +278,7 @@ namespace Pelvotra.Manager.UI
                                         DeviceLifetime device = null;
                                         if (_connectedDevices.TryGetValue(port, out device))
                                         {
-                                            // An ECHO with non-empty content selects the device's
+                                            // A ClientActivated with non-empty content selects the device's
                                             // entry in the list on the UI thread.
                                             _detectedListBox.Dispatcher.BeginInvoke(new Action<ClientGateway>(listSetSelected), device.Device);
                                         }
